@@ -467,7 +467,7 @@ namespace KerbalTractorBeam
             if (!CanUseMouse() || !ValidLock())
                 return;
             StopRotationInput();
-            if (heading == BeamHeading.Latched)
+            if (heading == BeamHeading.Hold)
                 attitude.Latch(muzzle, targetAnchor, target);
             else
                 attitude.Select(heading);
@@ -1133,7 +1133,7 @@ namespace KerbalTractorBeam
                 {
                     handoff.Begin();
                     orientationController.Reset();
-                    if (attitude.Heading == BeamHeading.Latched)
+                    if (attitude.Heading == BeamHeading.Hold)
                         attitude.Latch(muzzle, targetAnchor, target);
                 }
             }
@@ -1177,13 +1177,13 @@ namespace KerbalTractorBeam
                 {
                     Quaternion gradual = Quaternion.RotateTowards(targetAnchor.transform.rotation,
                         desired, Mathf.Clamp(turnSpeed * .15f, 5f, 25f));
-                    Vector3 axis = Vector3.left * rotationInput.y + Vector3.back * rotationInput.x;
-                    attitude.Nudge(muzzle, gradual, axis.normalized, turnSpeed * rotationInput.magnitude * dt);
+                    Vector3 axis = Vector3.left * this.rotationInput.y + Vector3.back * this.rotationInput.x;
+                    attitude.Nudge(muzzle, gradual, axis.normalized, turnSpeed * this.rotationInput.magnitude * dt);
                     desired = attitude.Desired(muzzle, vessel, target, targetAnchor, carrierPhysics.Center, targetPhysics.Center);
                     groundClearance.Turn(desired);
                 }
                 Quaternion delta = desired * Quaternion.Inverse(targetAnchor.transform.rotation);
-                angularBrake = attitude.Heading == BeamHeading.Latched || attitude.Heading == BeamHeading.MatchShip
+                angularBrake = attitude.Heading == BeamHeading.Hold || attitude.Heading == BeamHeading.MatchShip
                     ? carrierPhysics.AngularVelocity
                     : Vector3.zero;
                 Vector3 relativeAngularVelocity = targetPhysics.AngularVelocity - angularBrake;

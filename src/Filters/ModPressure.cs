@@ -364,8 +364,8 @@ internal sealed class BeamGroundClearance {
 				commandSurface + targetSurface * 2f, -allowedSink, 3f);
 			if (Clearance <= touchdownSupportSpeed)
 				desiredSurface = Mathf.Max(0f, desiredSurface);
-			var desiredVelocity = Vector3.ProjectOnPlane(placement, up) + up * desiredSurface;
-			velocity = physics.Velocity + desiredVelocity - ground;
+			var touchdownVelocity = Vector3.ProjectOnPlane(placement, up) + up * desiredSurface;
+			velocity = physics.Velocity + touchdownVelocity - ground;
 			landingAcceleration = Mathf.Clamp((desiredSurface - stabilizedSurface) * 6f,
 				-8f, 8f) - Vector3.Dot((Vector3)target.graviticAcceleration, up);
 			if (Clearance <= touchdownStabilizationSpeed &&

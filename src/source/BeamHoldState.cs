@@ -67,7 +67,7 @@ namespace KerbalTractorBeam {
 			float[] mn = Numbers(node.GetValue("minimum"),1);
 			float[] mx = Numbers(node.GetValue("maximum"),1);
 			if (v==null || s==null || a==null || f==null || mn==null || mx==null) return null;
-			int heading; if (!int.TryParse(node.GetValue("heading"), out heading) || !Enum.IsDefined(typeof(BeamHeading), heading)) heading = (int)BeamHeading.Direct;
+			int heading; if (!int.TryParse(node.GetValue("heading"), out heading) || !Enum.IsDefined(typeof(BeamHeading), heading)) heading = (int)BeamHeading.Hold;
 			bool tow, sas; bool.TryParse(node.GetValue("tow"), out tow); bool.TryParse(node.GetValue("sas"), out sas);
 			Quaternion angle = new Quaternion(a[0],a[1],a[2],a[3]), frame = new Quaternion(f[0],f[1],f[2],f[3]);
 			float angleLength = Quaternion.Dot(angle, angle), frameLength = Quaternion.Dot(frame, frame);

@@ -73,11 +73,11 @@ namespace KerbalTractorBeam {
                    Mathf.Max(.1f,accelerationLimit));
         }
 
-        internal static bool Finite(float value) {
+        internal static bool Finite(this float value) {
             return !float.IsNaN(value)&&!float.IsInfinity(value);
         }
 
-        internal static bool Finite(Vector3 value) {
+        internal static bool Finite(this Vector3 value) {
             return Finite(value.x)&&Finite(value.y)&&Finite(value.z);
         }
     }
