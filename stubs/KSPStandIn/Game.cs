@@ -13,7 +13,7 @@ using UnityEngine;
 
 namespace KSPStandIn
 {
-    public sealed class Game
+    public sealed partial class Game
     {
         // KSP's stock resources that the scenes use (GameData/Squad in the real game).
         const string StockResources = @"
@@ -313,6 +313,7 @@ RESOURCE_DEFINITION
             for (int step = 0; step < steps; step++)
             {
                 Planetarium.universalTime += dt * (TimeWarp.WarpMode == TimeWarp.Modes.HIGH ? TimeWarp.CurrentRate : 1f);
+                MoveOnRails();
                 foreach (Vessel vessel in FlightGlobals.Vessels)
                     if (vessel != null && vessel.loaded && !vessel.packed)
                         foreach (Part part in vessel.Parts)
@@ -330,6 +331,9 @@ RESOURCE_DEFINITION
             GUI.Dispatch(new UnityEngine.Event { type = EventType.Repaint, mousePosition = GuiPoint(Input.mousePosition) }, () => PlayerLoop.Broadcast("OnGUI"));
             Input.EndFrame();
         }
+
+        // Packed vessels follow their orbits (time warp, in Warp.cs when present).
+        partial void MoveOnRails();
 
         public void Run(float seconds)
         {
