@@ -1,6 +1,7 @@
 // The start: does KSP's part on the stand-in host (stubs/) and plays what a
 // player does first with the Tractor Beam Emitter.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using KSPStandIn;
@@ -80,5 +81,9 @@ static class Program
             Console.WriteLine("  " + beam.Fields[name].guiName + ": " + beam.Fields[name].GetValue(beam));
         Console.WriteLine("  ElectricCharge: " + battery.Resources["ElectricCharge"].amount.ToString("0.0") + " / " + battery.Resources["ElectricCharge"].maxAmount.ToString("0"));
         Console.WriteLine("  Set distance: " + ((float)beam.Fields["holdDistance"].GetValue(beam)).ToString("0.0") + " m");
+        List<string> panel = new List<string>();
+        foreach (GUI.Item item in GUI.Frame)
+            if ((item.kind == "Label" || item.kind == "Button") && !string.IsNullOrEmpty(item.text)) panel.Add(item.text);
+        Console.WriteLine("  Panel: " + string.Join(" | ", panel));
     }
 }

@@ -68,6 +68,7 @@ RESOURCE_DEFINITION
         readonly Dictionary<Vessel, Vector3> lastVelocity = new Dictionary<Vessel, Vector3>();
         public readonly CelestialBody Body;
         public Camera Camera { get; private set; }
+        Vector3 cameraOffset = new Vector3(0f, 0f, -30f);
         public GameObject Ground { get; private set; }
 
         /// <summary>A new game over GameData, its origin at the given altitude above the body.</summary>
@@ -238,6 +239,7 @@ RESOURCE_DEFINITION
         /// <summary>Places the flight camera at a point, looking at another.</summary>
         public void LookAt(Vector3 from, Vector3 at)
         {
+            cameraOffset = from - FlightGlobals.ActiveVessel.vesselTransform.position;
             Camera.transform.position = from;
             Camera.transform.rotation = Quaternion.LookRotation(at - from, Vector3.up);
         }
@@ -323,6 +325,9 @@ RESOURCE_DEFINITION
                 foreach (Vessel vessel in FlightGlobals.Vessels.ToArray())
                     if (vessel != null) UpdateVessel(vessel, dt);
             }
+            // The flight camera keeps its place relative to the active vessel.
+            if (Camera != null && FlightGlobals.ActiveVessel != null)
+                Camera.transform.position = FlightGlobals.ActiveVessel.vesselTransform.position + cameraOffset;
             PlayerLoop.Broadcast("Update");
             PlayerLoop.Broadcast("LateUpdate");
             if (Camera != null) Camera.Render();
