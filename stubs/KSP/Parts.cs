@@ -337,6 +337,12 @@ public class ModuleSpaceObjectInfo : PartModule
 {
     [KSPField(isPersistant = true)] public double currentMassVal;
     [KSPField(isPersistant = true)] public double massThresholdVal;
+
+    // The part's mass follows the object's current mass, as KSP's mass modifier does.
+    void FixedUpdate()
+    {
+        if (part != null && part.Rigidbody != null && currentMassVal > 0.0) part.Rigidbody.mass = (float)currentMassVal;
+    }
 }
 
 public class ModuleSpaceObjectResource : PartModule
