@@ -110,10 +110,16 @@ namespace UnityEngine
                 (local.y / (depth * Tan) + 1f) * .5f * pixelHeight, depth);
         }
 
-        /// <summary>The render callbacks a frame sends for this camera.</summary>
+        /// <summary>What this camera drew in its last render: the renderers enabled and active once it had culled.</summary>
+        public readonly List<Renderer> Drawn = new List<Renderer>();
+
+        /// <summary>A render of this camera: its callbacks, and between them what it draws.</summary>
         public void Render()
         {
             onPreCull?.Invoke(this);
+            Renderer.all.RemoveAll(r => r == null);
+            Drawn.Clear();
+            Drawn.AddRange(Renderer.all.FindAll(r => r.enabled && r.gameObject.activeInHierarchy));
             onPostRender?.Invoke(this);
         }
     }

@@ -285,6 +285,10 @@ namespace UnityEngine
     {
         Material[] materials = new Material[0];
         Material own;
+        // Every renderer in the scene, for the cameras to draw.
+        internal static readonly List<Renderer> all = new List<Renderer>();
+
+        public Renderer() { all.Add(this); }
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
