@@ -165,15 +165,15 @@ public class GameDatabase
     /// <summary>A texture from GameData/URL.png, sized from its PNG header; null when there is none.</summary>
     public Texture2D GetTexture(string url, bool asNormalMap)
     {
-        if (textures.TryGetValue(url, out Texture2D known) && known != null) return known;
         string path = Path.Combine(root, url + ".png");
+        if (textures.TryGetValue(path, out Texture2D known) && known != null) return known;
         if (!File.Exists(path)) return null;
         byte[] header = new byte[24];
         using (FileStream file = File.OpenRead(path)) file.Read(header, 0, header.Length);
         int width = header[16] << 24 | header[17] << 16 | header[18] << 8 | header[19];
         int height = header[20] << 24 | header[21] << 16 | header[22] << 8 | header[23];
         Texture2D texture = new Texture2D(Math.Max(1, width), Math.Max(1, height)) { name = url };
-        return textures[url] = texture;
+        return textures[path] = texture;
     }
 }
 
