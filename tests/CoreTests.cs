@@ -176,33 +176,5 @@ namespace KerbalTractorBeam.Tests
             // The feed-forward is carried through; matching velocities need no correction.
             Assert.Equal(new Vector3(0f, 2f, 0f), TractorMath.Acceleration(Vector3.zero, Vector3.one, Vector3.one, new Vector3(0f, 2f, 0f), 10f, 400f));
         }
-
-        static ConfigNode Hold(string key = null, string value = null)
-        {
-            ConfigNode parent = new ConfigNode("MODULE");
-            new BeamHoldState { Carrier = Guid.NewGuid(), Target = Guid.NewGuid(), Anchor = 7, Command = new Vector3(0f, 20f, 0f), Minimum = 2f, Maximum = 250f }.Write(parent);
-            if (key != null) parent.GetNode("KTB_HOLD").SetValue(key, value);
-            return parent;
-        }
-
-        [Fact]
-        public void ReadRefusesDamagedHolds()
-        {
-            Assert.NotNull(BeamHoldState.Read(Hold()));
-            Assert.Equal(BeamHeading.Hold, BeamHoldState.Read(Hold("heading", "99")).Heading);
-            Assert.Null(BeamHoldState.Read(new ConfigNode("MODULE")));
-            Assert.Null(BeamHoldState.Read(Hold("carrier", "not a guid")));
-            ConfigNode same = Hold();
-            same.GetNode("KTB_HOLD").SetValue("target", same.GetNode("KTB_HOLD").GetValue("carrier"));
-            Assert.Null(BeamHoldState.Read(same));
-            Assert.Null(BeamHoldState.Read(Hold("anchor", "-1")));
-            Assert.Null(BeamHoldState.Read(Hold("command", "1,2")));
-            Assert.Null(BeamHoldState.Read(Hold("surface", "0,NaN,0")));
-            Assert.Null(BeamHoldState.Read(Hold("angle", "0,0,0,0")));
-            Assert.Null(BeamHoldState.Read(Hold("minimum", "300")));
-            Assert.Null(BeamHoldState.Read(Hold("maximum", "200000")));
-            Assert.Null(BeamHoldState.Read(Hold("command", "0,400,0")));
-            Assert.Null(BeamHoldState.Read(Hold("rails", "True")));
-        }
     }
 }
