@@ -128,7 +128,10 @@ public class Vessel : MonoBehaviour
     public List<Part> parts => Parts;
     public Orbit orbit => orbitDriver.orbit;
     public Transform vesselTransform => rootPart != null ? rootPart.transform : transform;
-    public Transform ReferenceTransform => vesselTransform;
+    Transform referenceTransform;
+    public Transform ReferenceTransform => referenceTransform != null ? referenceTransform : vesselTransform;
+    /// <summary>"Control from here": the ship's forward (up) axis is then this part's.</summary>
+    public void SetReferenceTransform(Part part) => referenceTransform = part.transform;
     public bool LandedOrSplashed => Landed || Splashed;
 
     public void Translate(Vector3 offset) => vesselTransform.position += offset;

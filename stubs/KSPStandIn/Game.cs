@@ -75,6 +75,8 @@ RESOURCE_DEFINITION
         public Game(string gameData, double altitude = 100000.0)
         {
             PlayerLoop.Clear();
+            for (int button = 0; button < 3; button++) Input.SetMouseButton(button, false);
+            Input.EndFrame();
             // A new scene: objects no behaviour owns (the last ground) go too.
             foreach (Collider collider in Physics.colliders.ToArray()) UnityEngine.Object.Destroy(collider.gameObject);
             FlightGlobals.Vessels.Clear();
