@@ -92,7 +92,9 @@ public static class Planetarium
 
 public static class Krakensbane
 {
-    public static Vector3d GetFrameVelocity() => Vector3d.zero;
+    // The velocity of the scene's frame, moved there from the active vessel by the host (KSPStandIn/Warp.cs).
+    internal static Vector3d frameVelocity;
+    public static Vector3d GetFrameVelocity() => frameVelocity;
 }
 
 public static class MapView
