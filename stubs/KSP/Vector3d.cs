@@ -9,43 +9,17 @@ public struct Vector3d : IEquatable<Vector3d>
 {
     public double x, y, z;
     public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3d(double x, double y) { this.x = x; this.y = y; z = 0.0; }
-
-    public double this[int index]
-    {
-        get { switch (index) { case 0: return x; case 1: return y; case 2: return z; default: throw new IndexOutOfRangeException("Invalid Vector3d index!"); } }
-        set { switch (index) { case 0: x = value; break; case 1: y = value; break; case 2: z = value; break; default: throw new IndexOutOfRangeException("Invalid Vector3d index!"); } }
-    }
 
     public static Vector3d zero => new Vector3d(0.0, 0.0, 0.0);
-    public static Vector3d one => new Vector3d(1.0, 1.0, 1.0);
-    public static Vector3d up => new Vector3d(0.0, 1.0, 0.0);
-    public static Vector3d down => new Vector3d(0.0, -1.0, 0.0);
-    public static Vector3d left => new Vector3d(-1.0, 0.0, 0.0);
-    public static Vector3d right => new Vector3d(1.0, 0.0, 0.0);
-    public static Vector3d forward => new Vector3d(0.0, 0.0, 1.0);
-    public static Vector3d back => new Vector3d(0.0, 0.0, -1.0);
 
     public double sqrMagnitude => x * x + y * y + z * z;
     public double magnitude => Math.Sqrt(x * x + y * y + z * z);
     public Vector3d normalized => Normalize(this);
-    public void Normalize() { this = Normalize(this); }
     public Vector3d xzy => new Vector3d(x, z, y);
 
     public static Vector3d Normalize(Vector3d v) { double m = v.magnitude; return m > 1e-5 ? v / m : zero; }
-    public static double Magnitude(Vector3d v) => v.magnitude;
-    public static double SqrMagnitude(Vector3d v) => v.sqrMagnitude;
     public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3d Cross(Vector3d a, Vector3d b) => new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
-    public static double Distance(Vector3d a, Vector3d b) => (a - b).magnitude;
-    public static Vector3d Scale(Vector3d a, Vector3d b) => new Vector3d(a.x * b.x, a.y * b.y, a.z * b.z);
-    public static Vector3d Lerp(Vector3d a, Vector3d b, double t) { t = Math.Max(0.0, Math.Min(1.0, t)); return a + (b - a) * t; }
-    public static Vector3d Project(Vector3d vector, Vector3d onNormal)
-    {
-        double sq = Dot(onNormal, onNormal);
-        return sq < 1e-300 ? zero : onNormal * (Dot(vector, onNormal) / sq);
-    }
-    public static Vector3d Exclude(Vector3d excludeThis, Vector3d fromThat) => fromThat - Project(fromThat, excludeThis);
     public static double Angle(Vector3d from, Vector3d to)
     {
         double denom = Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
@@ -78,5 +52,4 @@ public struct Vector3d : IEquatable<Vector3d>
     public override bool Equals(object other) => other is Vector3d v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
     public override string ToString() => "[" + x.ToString(CultureInfo.InvariantCulture) + ", " + y.ToString(CultureInfo.InvariantCulture) + ", " + z.ToString(CultureInfo.InvariantCulture) + "]";
-    public string ToString(string format) => "[" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ", " + z.ToString(format, CultureInfo.InvariantCulture) + "]";
 }

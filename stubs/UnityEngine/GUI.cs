@@ -26,12 +26,9 @@ namespace UnityEngine
         public static Event current { get; set; }
         public EventType type { get; set; }
         public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
         public int button { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
         // Repaint and Layout events cannot be used up, as in Unity.
         public void Use() { if (type != EventType.Repaint && type != EventType.Layout) type = EventType.Used; }
     }
@@ -40,15 +37,10 @@ namespace UnityEngine
     {
         public string text = "", tooltip = "";
         public Texture image;
-        public static GUIContent none => new GUIContent("");
-        public GUIContent() { }
         public GUIContent(string text) : this(text, null, "") { }
         public GUIContent(string text, string tooltip) : this(text, null, tooltip) { }
         public GUIContent(Texture image) : this("", image, "") { }
-        public GUIContent(Texture image, string tooltip) : this("", image, tooltip) { }
-        public GUIContent(string text, Texture image) : this(text, image, "") { }
         public GUIContent(string text, Texture image, string tooltip) { this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? ""; }
-        public GUIContent(GUIContent source) : this(source.text, source.image, source.tooltip) { }
     }
 
     public class GUIStyleState
@@ -90,7 +82,6 @@ namespace UnityEngine
         public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
         public GUIStyle textField = new GUIStyle { name = "textfield", clipping = TextClipping.Clip };
         public GUIStyle box = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle window = new GUIStyle { name = "window", alignment = TextAnchor.UpperCenter };
         public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" };
         public GUIStyle horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
     }
@@ -203,25 +194,18 @@ namespace UnityEngine
             });
         }
 
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style) { Hover(position, content); Record("Label", position, content, style); }
 
         public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
         public static void Box(Rect position, GUIContent content, GUIStyle style) { Hover(position, content); Record("Box", position, content, style); }
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => Record("Texture", position, new GUIContent(image), null);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTextureWithTexCoords(position, image, texCoords, true);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => Record("Texture", position, new GUIContent(image), null);
 
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
         // Pressed inside, it holds the mouse; released inside while held, it reports a click.
         public static bool Button(Rect position, GUIContent content, GUIStyle style)
         {
@@ -246,8 +230,6 @@ namespace UnityEngine
             return false;
         }
 
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) =>
-            HorizontalSlider(position, value, leftValue, rightValue, skin.horizontalSlider, skin.horizontalSliderThumb);
         // Pressed inside, the thumb jumps under the pointer and follows it until release.
         public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb)
         {
@@ -282,9 +264,6 @@ namespace UnityEngine
             return left + (right - left) * t;
         }
 
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
         // A click inside gives it the keyboard; typed characters are appended, Backspace removes the last.
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
@@ -326,9 +305,7 @@ namespace UnityEngine
                 if (named.Value == name) GUIUtility.keyboardControl = named.Key;
         }
 
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, new GUIContent(text), skin.window);
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, new GUIContent(text), style);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content, skin.window);
         // Runs the window function at once, with positions and the mouse relative to the
         // window and controls clipped to it; returns the rect, moved if the window was dragged.
         public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
@@ -367,7 +344,6 @@ namespace UnityEngine
                     break;
             }
         }
-        public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
     }
 
     // Preferences kept in memory for the run.
@@ -376,14 +352,8 @@ namespace UnityEngine
         static readonly Dictionary<string, object> values = new Dictionary<string, object>();
         static T Get<T>(string key, T fallback) => values.TryGetValue(key, out object value) && value is T typed ? typed : fallback;
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
-        public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-        public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static void SetFloat(string key, float value) => values[key] = value;
-        public static void SetInt(string key, int value) => values[key] = value;
-        public static void SetString(string key, string value) => values[key] = value;
-        public static bool HasKey(string key) => values.ContainsKey(key);
         public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
         public static void Save() { }
     }
 }

@@ -59,8 +59,6 @@ namespace UnityEngine
             if (colors == null || colors.Length < pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color; }
         public Color GetPixel(int x, int y) => pixels.Length == 0 ? Color.clear : pixels[Wrap(y, height) * width + Wrap(x, width)];
         int Wrap(int at, int size) => wrapMode == TextureWrapMode.Repeat ? ((at % size) + size) % size : Math.Max(0, Math.Min(size - 1, at));
         public void Apply() => Apply(true, false);
@@ -85,7 +83,6 @@ namespace UnityEngine
         }
 
         public int renderQueue { get; }
-        public bool isSupported => true;
 
         public static Shader Find(string name)
         {
@@ -98,7 +95,6 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         readonly Dictionary<string, Vector2> scales = new Dictionary<string, Vector2>(), offsets = new Dictionary<string, Vector2>();
         int queue = -1;
@@ -111,27 +107,15 @@ namespace UnityEngine
             if (HasProperty("_TintColor")) colors["_TintColor"] = new Color(.5f, .5f, .5f, .5f);
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; queue = source.queue;
-            colors = new Dictionary<string, Color>(source.colors); floats = new Dictionary<string, float>(source.floats);
-            textures = new Dictionary<string, Texture>(source.textures);
-            scales = new Dictionary<string, Vector2>(source.scales); offsets = new Dictionary<string, Vector2>(source.offsets);
-        }
-
         public Shader shader { get; set; }
         public int renderQueue { get => queue >= 0 ? queue : shader != null ? shader.renderQueue : (int)RenderQueue.Geometry; set => queue = value; }
         public bool HasProperty(string name) => shader != null && shader.properties.Contains(name);
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureScale { get => GetTextureScale("_MainTex"); set => SetTextureScale("_MainTex", value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset("_MainTex"); set => SetTextureOffset("_MainTex", value); }
 
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : Color.clear;
-        public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture value) ? value : null;
         public void SetTextureScale(string name, Vector2 value) => scales[name] = value;
@@ -203,14 +187,6 @@ namespace UnityEngine
             return null;
         }
 
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
-        {
-            if (submesh < 0 || submesh >= submeshes.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
-            int[] checkedIndices = Indices(triangles);
-            if (checkedIndices == null) return;
-            submeshes[submesh] = checkedIndices;
-            if (calculateBounds) RecalculateBounds();
-        }
         public int[] GetTriangles(int submesh)
         {
             if (submesh >= 0 && submesh < submeshes.Count) return (int[])submeshes[submesh].Clone();
@@ -234,21 +210,6 @@ namespace UnityEngine
             bounds = new Bounds((min + max) * .5f, max - min);
         }
 
-        // Area-weighted: each face adds its unnormalised cross product to its corners.
-        public void RecalculateNormals()
-        {
-            Vector3[] sum = new Vector3[vertexArray.Length];
-            foreach (int[] s in submeshes)
-                for (int i = 0; i + 2 < s.Length; i += 3)
-                {
-                    Vector3 a = vertexArray[s[i]], b = vertexArray[s[i + 1]], c = vertexArray[s[i + 2]];
-                    Vector3 face = Vector3.Cross(b - a, c - a);
-                    sum[s[i]] += face; sum[s[i + 1]] += face; sum[s[i + 2]] += face;
-                }
-            for (int i = 0; i < sum.Length; i++) sum[i] = sum[i].normalized;
-            normalArray = sum;
-        }
-
         public void Clear(bool keepVertexLayout = true)
         {
             vertexArray = new Vector3[0]; normalArray = new Vector3[0]; uvArray = new Vector2[0]; colorArray = new Color[0];
@@ -267,24 +228,12 @@ namespace UnityEngine
 
     public sealed class MeshFilter : Component
     {
-        Mesh own;
         public Mesh sharedMesh { get; set; }
-        // Reading `mesh` gives this filter its own copy of the shared mesh, as in Unity.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && !ReferenceEquals(sharedMesh, own)) { own = new Mesh { name = sharedMesh.name + " Instance" }; own.CopyFrom(sharedMesh); sharedMesh = own; }
-                return sharedMesh;
-            }
-            set => sharedMesh = own = value;
-        }
     }
 
     public class Renderer : Component
     {
         Material[] materials = new Material[0];
-        Material own;
         // Every renderer in the scene, for the cameras to draw.
         internal static readonly List<Renderer> all = new List<Renderer>();
 
@@ -298,41 +247,10 @@ namespace UnityEngine
 
         public Material sharedMaterial { get => materials.Length > 0 ? materials[0] : null; set => materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])materials.Clone(); set => materials = value == null ? new Material[0] : (Material[])value.Clone(); }
-        // Reading `material` gives this renderer its own copy of its first material, as in Unity.
-        public Material material
-        {
-            get
-            {
-                if (sharedMaterial != null && !ReferenceEquals(sharedMaterial, own)) sharedMaterial = own = new Material(sharedMaterial) { name = sharedMaterial.name + " (Instance)" };
-                return sharedMaterial;
-            }
-            set => sharedMaterial = own = value;
-        }
-
-        // The world axis-aligned box around what this renderer draws; empty at its position when nothing is known.
-        public Bounds bounds => WorldBounds() ?? new Bounds(transform.position, Vector3.zero);
-        internal virtual Bounds? WorldBounds() => null;
-
-        internal static Bounds WorldBox(Matrix4x4 matrix, Bounds local)
-        {
-            Vector3 min = Vector3.one * float.PositiveInfinity, max = Vector3.one * float.NegativeInfinity;
-            for (int i = 0; i < 8; i++)
-            {
-                Vector3 corner = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                Vector3 world = matrix.MultiplyPoint3x4(corner);
-                min = Vector3.Min(min, world); max = Vector3.Max(max, world);
-            }
-            return new Bounds((min + max) * .5f, max - min);
-        }
     }
 
     public sealed class MeshRenderer : Renderer
     {
-        internal override Bounds? WorldBounds()
-        {
-            MeshFilter filter = GetComponent<MeshFilter>();
-            return filter != null && filter.sharedMesh != null ? WorldBox(transform.localToWorldMatrix, filter.sharedMesh.bounds) : (Bounds?)null;
-        }
     }
 
     public sealed class SkinnedMeshRenderer : Renderer
@@ -344,7 +262,6 @@ namespace UnityEngine
             if (mesh == null) throw new ArgumentNullException(nameof(mesh));
             if (sharedMesh != null) mesh.CopyFrom(sharedMesh); else mesh.Clear();
         }
-        internal override Bounds? WorldBounds() => sharedMesh != null ? WorldBox(transform.localToWorldMatrix, sharedMesh.bounds) : (Bounds?)null;
     }
 
     public sealed class LineRenderer : Renderer
@@ -359,17 +276,11 @@ namespace UnityEngine
         public int numCornerVertices { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
 
         public int positionCount
         {
             get => points.Length;
             set { Vector3[] resized = new Vector3[Math.Max(0, value)]; Array.Copy(points, resized, Math.Min(points.Length, resized.Length)); points = resized; }
-        }
-        public void SetPosition(int index, Vector3 position)
-        {
-            if (index < 0 || index >= points.Length) throw new ArgumentOutOfRangeException(nameof(index), "LineRenderer.SetPosition index out of bounds!");
-            points[index] = position;
         }
         public Vector3 GetPosition(int index)
         {
@@ -378,7 +289,6 @@ namespace UnityEngine
         }
         // Like Unity: sets as many positions as both the array and positionCount allow.
         public void SetPositions(Vector3[] positions) => Array.Copy(positions, points, Math.Min(positions.Length, points.Length));
-        public int GetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Length); Array.Copy(points, positions, n); return n; }
 
         // The start and end colours are the ends of the colour gradient, as in Unity.
         public Gradient colorGradient { get => Gradient.Copy(gradient); set => gradient = Gradient.Copy(value ?? new Gradient()); }
@@ -387,18 +297,6 @@ namespace UnityEngine
         void SetEnds(Color start, Color end) => gradient.SetKeys(
             new[] { new GradientColorKey(start, 0f), new GradientColorKey(end, 1f) },
             new[] { new GradientAlphaKey(start.a, 0f), new GradientAlphaKey(end.a, 1f) });
-
-        // The box around the positions, widened by the line's width.
-        internal override Bounds? WorldBounds()
-        {
-            if (points.Length == 0) return null;
-            Matrix4x4 matrix = useWorldSpace ? Matrix4x4.identity : transform.localToWorldMatrix;
-            Vector3 min = Vector3.one * float.PositiveInfinity, max = Vector3.one * float.NegativeInfinity;
-            foreach (Vector3 p in points) { Vector3 w = matrix.MultiplyPoint3x4(p); min = Vector3.Min(min, w); max = Vector3.Max(max, w); }
-            Bounds box = new Bounds((min + max) * .5f, max - min);
-            box.Expand(Math.Max(startWidth, endWidth) * widthMultiplier);
-            return box;
-        }
     }
 
     public struct GradientColorKey
@@ -423,8 +321,6 @@ namespace UnityEngine
         GradientAlphaKey[] alphas = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public GradientMode mode { get; set; } = GradientMode.Blend;
-        public GradientColorKey[] colorKeys { get => (GradientColorKey[])colors.Clone(); set => SetKeys(value, alphas); }
-        public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])alphas.Clone(); set => SetKeys(colors, value); }
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
