@@ -14,8 +14,6 @@ public class ConfigNode
 
     public ConfigNode(string name = "") { this.name = name; }
 
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
     public IEnumerable<KeyValuePair<string, string>> Values => values;
 
     public void AddValue(string key, object value) =>

@@ -185,7 +185,6 @@ namespace KSP.Localization
 {
     public static class Localizer
     {
-        public static string Format(string template, params object[] args) => string.Format(template, args);
     }
 }
 

@@ -17,7 +17,7 @@ public class KSPField : Attribute
 [AttributeUsage(AttributeTargets.Method)]
 public class KSPEvent : Attribute
 {
-    public bool guiActive, guiActiveEditor, active = true;
+    public bool guiActive, active = true;
     public string guiName;
 }
 
@@ -119,7 +119,6 @@ public class BaseField
         if (control != null) uiControlFlight = uiControlEditor = (UI_Control)control.GetType().GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(control, null);
     }
 
-    public Type FieldType => info.FieldType;
     public object GetValue(object host) => info.GetValue(host);
     public void SetValue(object value, object host) => info.SetValue(host, Convert.ChangeType(value, info.FieldType, CultureInfo.InvariantCulture));
 
@@ -193,10 +192,7 @@ public class PartModule : MonoBehaviour
 public class PartModuleList : IEnumerable<PartModule>
 {
     internal readonly List<PartModule> modules = new List<PartModule>();
-    public int Count => modules.Count;
-    public PartModule this[int index] => modules[index];
     public PartModule this[string name] => modules.Find(m => m.moduleName == name);
-    public T GetModule<T>() where T : PartModule => (T)modules.Find(m => m is T);
     public IEnumerator<PartModule> GetEnumerator() => modules.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -244,7 +240,6 @@ public class PartResource
 public class PartResourceList : IEnumerable<PartResource>
 {
     internal readonly List<PartResource> resources = new List<PartResource>();
-    public int Count => resources.Count;
     public PartResource this[string name] => resources.Find(r => r.resourceName == name);
     public IEnumerator<PartResource> GetEnumerator() => resources.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

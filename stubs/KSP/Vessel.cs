@@ -12,7 +12,6 @@ public class ActionGroupList
     KSPActionGroup on;
     public bool this[KSPActionGroup group] => (on & group) != 0;
     public void SetGroup(KSPActionGroup group, bool active) => on = active ? on | group : on & ~group;
-    public void ToggleGroup(KSPActionGroup group) => SetGroup(group, !this[group]);
 }
 
 public class ProtoPartModuleSnapshot
@@ -37,7 +36,6 @@ public class ProtoVessel
 
 public class CelestialBody : MonoBehaviour
 {
-    public string bodyName = "Kerbin";
     public double Radius = 600000.0, gravParameter = 3.5316e12, atmosphereDepth = 70000.0;
     public bool atmosphere = true, ocean = true, inverseRotation;
     public Vector3d position;
@@ -53,8 +51,6 @@ public class Orbit
     Vector3d position, velocity;
     double epoch;
 
-    public Vector3d pos => position;
-    public Vector3d vel => velocity;
     public Vector3d h => Vector3d.Cross(position, velocity);
 
     public void UpdateFromStateVectors(Vector3d relativePosition, Vector3d orbitalVelocity, CelestialBody body, double ut)
@@ -97,7 +93,6 @@ public class Orbit
 public class OrbitDriver
 {
     public Orbit orbit = new Orbit();
-    public Vessel vessel;
     /// <summary>World-axis offset of the vessel's centre of mass from its body.</summary>
     public Vector3d pos, vel;
 
@@ -125,7 +120,6 @@ public class Vessel : MonoBehaviour
     public float heightFromTerrain = -1f;
     public Vector3d acceleration, graviticAcceleration, obt_velocity, upAxis, CoM;
 
-    public List<Part> parts => Parts;
     public Orbit orbit => orbitDriver.orbit;
     public Transform vesselTransform => rootPart != null ? rootPart.transform : transform;
     Transform referenceTransform;

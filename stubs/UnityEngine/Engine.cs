@@ -38,7 +38,6 @@ namespace UnityEngine
         public static Vector2 mouseScrollDelta { get; set; }
         public static bool GetMouseButton(int button) => held[button];
         public static bool GetMouseButtonDown(int button) => down[button];
-        public static bool GetMouseButtonUp(int button) => up[button];
 
         /// <summary>Presses or releases a mouse button; the change counts for this frame.</summary>
         public static void SetMouseButton(int button, bool pressed)
@@ -76,7 +75,7 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera camera);
         public static CameraCallback onPreCull, onPostRender;
         static readonly List<Camera> all = new List<Camera>();
-        public float fieldOfView = 60f, nearClipPlane = .3f, farClipPlane = 750000f;
+        public float fieldOfView = 60f, nearClipPlane = .3f;
 
         public Camera() { all.Add(this); }
 

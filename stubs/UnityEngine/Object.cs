@@ -20,12 +20,9 @@ namespace UnityEngine
             if (target != null) target.OnDestroyed();
         }
 
-        public static void DestroyImmediate(Object target) => Destroy(target);
-
         internal virtual void OnDestroyed() => destroyed = true;
 
         static bool Alive(Object value) => (object)value != null && !value.destroyed;
-        public static implicit operator bool(Object value) => Alive(value);
         public static bool operator ==(Object a, Object b)
         {
             if (!Alive(a) && !Alive(b)) return true;
@@ -51,7 +48,6 @@ namespace UnityEngine
             components.Add(transform);
         }
 
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && !destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value) => activeSelf = value;
@@ -137,7 +133,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -150,8 +145,6 @@ namespace UnityEngine
             PlayerLoop.Send(this, "OnDestroy");
             base.OnDestroyed();
         }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -15,8 +15,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
-        public Transform transform => collider == null ? null : collider.transform;
     }
 
     public class Collider : Component
@@ -165,11 +163,9 @@ namespace UnityEngine
         public Vector3 inertiaTensor = Vector3.one;
         public Quaternion inertiaTensorRotation = Quaternion.identity;
         Vector3 force, acceleration, torque, angularAcceleration;
-        bool sleeping;
 
         public Rigidbody() { Physics.bodies.Add(this); }
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
 
@@ -202,9 +198,7 @@ namespace UnityEngine
             return frame * new Vector3(local.x / inertiaTensor.x, local.y / inertiaTensor.y, local.z / inertiaTensor.z);
         }
 
-        public void WakeUp() => sleeping = false;
-        public void Sleep() => sleeping = true;
-        public bool IsSleeping() => sleeping;
+        public void WakeUp() { }
 
         internal void IntegrateVelocity(float dt)
         {
@@ -260,13 +254,6 @@ namespace UnityEngine
             int count = Math.Min(hits.Count, results.Length);
             for (int i = 0; i < count; i++) results[i] = hits[i];
             return count;
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
-        {
-            List<RaycastHit> hits = Cast(ray, 0f, maxDistance, layerMask, triggers);
-            hit = hits.Count > 0 ? hits[0] : default(RaycastHit);
-            return hits.Count > 0;
         }
 
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal) =>

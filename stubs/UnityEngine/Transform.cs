@@ -12,8 +12,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform root => parentTransform == null ? this : parentTransform.root;
 
         public void SetParent(Transform value, bool worldPositionStays = true)
@@ -50,7 +48,6 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
@@ -64,32 +61,13 @@ namespace UnityEngine
             }
         }
 
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
         public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
         public Vector3 InverseTransformPoint(Vector3 point) => Divide(Quaternion.Inverse(rotation) * (point - position), lossyScale);
         public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
         public Vector3 InverseTransformVector(Vector3 vector) => Divide(Quaternion.Inverse(rotation) * vector, lossyScale);
 
         static Vector3 Divide(Vector3 value, Vector3 scale) => new Vector3(value.x / scale.x, value.y / scale.y, value.z / scale.z);
-
-        public void Rotate(Vector3 axis, float degrees, Space space = Space.Self) =>
-            rotation = space == Space.Self ? rotation * Quaternion.AngleAxis(degrees, axis) : Quaternion.AngleAxis(degrees, axis) * rotation;
-
-        public void RotateAround(Vector3 point, Vector3 axis, float degrees)
-        {
-            Quaternion turn = Quaternion.AngleAxis(degrees, axis);
-            position = point + turn * (position - point);
-            rotation = turn * rotation;
-        }
-
-        public void Translate(Vector3 offset, Space space = Space.Self) =>
-            position += space == Space.Self ? TransformDirection(offset) : offset;
-
-        public void LookAt(Vector3 point, Vector3 worldUp) => rotation = Quaternion.LookRotation(point - position, worldUp);
-        public void LookAt(Vector3 point) => LookAt(point, Vector3.up);
     }
 
     public enum Space { World, Self }
