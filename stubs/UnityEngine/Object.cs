@@ -191,19 +191,25 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
+        static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
+
         static int Order(MonoBehaviour behaviour)
         {
-            DefaultExecutionOrder order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(behaviour.GetType(), typeof(DefaultExecutionOrder));
-            return order == null ? 0 : order.order;
+            Type type = behaviour.GetType();
+            if (!orders.TryGetValue(type, out int value))
+            {
+                DefaultExecutionOrder order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder));
+                orders[type] = value = order == null ? 0 : order.order;
+            }
+            return value;
         }
 
         internal static List<MonoBehaviour> Live()
         {
             behaviours.RemoveAll(b => b == null);
-            List<MonoBehaviour> live = new List<MonoBehaviour>(behaviours);
             // A stable sort keeps creation order inside one execution order.
             List<(int, int, MonoBehaviour)> keyed = new List<(int, int, MonoBehaviour)>();
-            for (int i = 0; i < live.Count; i++) keyed.Add((Order(live[i]), i, live[i]));
+            for (int i = 0; i < behaviours.Count; i++) keyed.Add((Order(behaviours[i]), i, behaviours[i]));
             keyed.Sort((a, b) => a.Item1 != b.Item1 ? a.Item1.CompareTo(b.Item1) : a.Item2.CompareTo(b.Item2));
             return keyed.ConvertAll(k => k.Item3);
         }
