@@ -237,6 +237,21 @@ namespace KerbalTractorBeam.Tests
             s.Game.Run(.5f);
             Assert.Same(rock, BeamOn(back).HeldVessel);
             Assert.Equal("Holding", BeamOn(back).beamStatus);
+
+            // In orbit, Krakensbane's frame moving: the held vessel unloaded and loaded again moves with its carrier.
+            s = new Scene();
+            rock = s.Object("Rock", new Vector3(0f, 21f, 0f), 2f);
+            double circular = Math.Sqrt(s.Game.Body.gravParameter / s.Game.Body.position.magnitude);
+            s.Ship.ChangeWorldVelocity(new Vector3d(circular, 0.0, 0.0));
+            rock.ChangeWorldVelocity(new Vector3d(circular, 0.0, 0.0));
+            s.Start();
+            s.Capture(rock);
+            s.Game.Run(1f);
+            rock = s.Game.LoadVessel(s.Game.Unload(rock));
+            s.Game.Run(1f);
+            Assert.True((rock.obt_velocity - s.Ship.obt_velocity).magnitude < 1.0, "reloaded " + (rock.obt_velocity - s.Ship.obt_velocity).magnitude);
+            Assert.Same(rock, s.Beam.HeldVessel);
+            Assert.Equal("Holding", s.Beam.beamStatus);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using KSPStandIn;
 using UnityEngine;
 using Xunit;
 
@@ -198,6 +199,7 @@ namespace KerbalTractorBeam.Tests
             Vector3 offset = Offset(s, held);
             Guid ship = s.Ship.id, target = held.id;
             uint anchor = held.rootPart.flightID;
+            string save = s.Game.Save();
 
             s = Reload(during, ship, target, anchor, offset, out held);
             s.Game.Run(1f);
@@ -208,6 +210,15 @@ namespace KerbalTractorBeam.Tests
             s.Game.Run(3f);
             Assert.Equal("Holding", s.Beam.beamStatus);
             Assert.True(Drift(s, held, offset) < .1f, "held " + Drift(s, held, offset));
+
+            // KSP loads every save at 1x: the lock hands the pair back to physics.
+            Warp(1f);
+            Game game = new Game(Scene.GameData);
+            Vessel tug = game.Load(save);
+            held = FlightGlobals.Vessels.Find(v => v.id == target);
+            game.Run(2f);
+            Assert.Equal("Holding", Beam(tug).beamStatus);
+            Assert.True(Vector3.Distance((Vector3)(held.CoM - tug.CoM), offset) < .2f, "loaded at 1x " + Vector3.Distance((Vector3)(held.CoM - tug.CoM), offset));
 
             // Saved outside warp, the hold cannot lock before physics has had the pair again.
             s = Reload(before, ship, target, anchor, offset, out held);

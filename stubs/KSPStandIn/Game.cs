@@ -87,6 +87,7 @@ RESOURCE_DEFINITION
             InputLockManager.lockStack.Clear();
             MapView.MapIsEnabled = false;
             TimeWarp.SetRate(TimeWarp.Modes.HIGH, 1f);
+            Krakensbane.frameVelocity = Vector3d.zero;
             GameDatabase.Instance.root = gameData;
             foreach (ConfigNode resource in ConfigNode.Parse(StockResources).GetNodes("RESOURCE_DEFINITION"))
                 PartResourceLibrary.Instance.Add(resource);
@@ -373,6 +374,8 @@ RESOURCE_DEFINITION
             vessel.upAxis = radial.normalized;
             vessel.graviticAcceleration = radial.normalized * (-vessel.mainBody.gravParameter / radial.sqrMagnitude);
             vessel.obt_velocity = (Vector3d)velocity + Krakensbane.GetFrameVelocity();
+            // Off rails KSP's OrbitDriver keeps the orbit current from the vessel's state.
+            if (!vessel.packed) vessel.orbit.UpdateFromStateVectors(radial.xzy, vessel.obt_velocity.xzy, vessel.mainBody, Planetarium.universalTime);
             if (dt > 0f && !vessel.packed && lastVelocity.TryGetValue(vessel, out Vector3 last))
                 vessel.acceleration = (Vector3d)((velocity - last) / dt);
             lastVelocity[vessel] = velocity;

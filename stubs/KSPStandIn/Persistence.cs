@@ -172,9 +172,11 @@ namespace KSPStandIn
             }
             Vessel vessel = CreateVessel(node.GetValue("name"), SaveText.Vector(node.GetValue("position")), SaveText.Rotation(node.GetValue("rotation")), parts.ToArray());
             vessel.id = new Guid(node.GetValue("pid"));
+            // The saved orbital velocity, in the scene's frame as Krakensbane moves it; the orbit from that state.
+            vessel.ChangeWorldVelocity((Vector3d)SaveText.Vector(node.GetValue("velocity")) - Krakensbane.GetFrameVelocity());
+            UpdateVessel(vessel, 0f);
             vessel.packed = true;
             vessel.protoVessel = ProtoOf(node);
-            vessel.ChangeWorldVelocity((Vector3d)SaveText.Vector(node.GetValue("velocity")));
             return vessel;
         }
 
