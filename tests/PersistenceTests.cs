@@ -241,9 +241,7 @@ namespace KerbalTractorBeam.Tests
             // In orbit, Krakensbane's frame moving: the held vessel unloaded and loaded again moves with its carrier.
             s = new Scene();
             rock = s.Object("Rock", new Vector3(0f, 21f, 0f), 2f);
-            double circular = Math.Sqrt(s.Game.Body.gravParameter / s.Game.Body.position.magnitude);
-            s.Ship.ChangeWorldVelocity(new Vector3d(circular, 0.0, 0.0));
-            rock.ChangeWorldVelocity(new Vector3d(circular, 0.0, 0.0));
+            WarpTests.Orbit(s, 1.0, s.Ship, rock);
             s.Start();
             s.Capture(rock);
             s.Game.Run(1f);

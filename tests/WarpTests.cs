@@ -9,7 +9,7 @@ namespace KerbalTractorBeam.Tests
     public class WarpTests
     {
         /// <summary>Vessels given a horizontal speed (a fraction of the circular one) before the flight starts.</summary>
-        static void Orbit(Scene s, double speed, params Vessel[] vessels)
+        internal static void Orbit(Scene s, double speed, params Vessel[] vessels)
         {
             double circular = Math.Sqrt(s.Game.Body.gravParameter / s.Game.Body.position.magnitude);
             foreach (Vessel vessel in vessels) vessel.ChangeWorldVelocity(new Vector3d(speed * circular, 0.0, 0.0));

@@ -147,6 +147,8 @@ namespace KSPStandIn
         Vessel BuildVessel(ConfigNode node)
         {
             List<Part> parts = new List<Part>();
+            // The saved orbital velocity, in the scene's frame as Krakensbane moves it.
+            Vector3 velocity = (Vector3)((Vector3d)SaveText.Vector(node.GetValue("velocity")) - Krakensbane.GetFrameVelocity());
             foreach (ConfigNode saved in node.GetNodes("PART"))
             {
                 string name = saved.GetValue("name");
@@ -168,13 +170,11 @@ namespace KSPStandIn
                 part.flightID = uint.Parse(saved.GetValue("uid"), SaveText.Invariant);
                 part.transform.localPosition = SaveText.Vector(saved.GetValue("pos"));
                 part.transform.localRotation = SaveText.Rotation(saved.GetValue("rot"));
+                part.Rigidbody.velocity = velocity;
                 parts.Add(part);
             }
             Vessel vessel = CreateVessel(node.GetValue("name"), SaveText.Vector(node.GetValue("position")), SaveText.Rotation(node.GetValue("rotation")), parts.ToArray());
             vessel.id = new Guid(node.GetValue("pid"));
-            // The saved orbital velocity, in the scene's frame as Krakensbane moves it; the orbit from that state.
-            vessel.ChangeWorldVelocity((Vector3d)SaveText.Vector(node.GetValue("velocity")) - Krakensbane.GetFrameVelocity());
-            UpdateVessel(vessel, 0f);
             vessel.packed = true;
             vessel.protoVessel = ProtoOf(node);
             return vessel;

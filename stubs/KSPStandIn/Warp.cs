@@ -23,7 +23,6 @@ namespace KSPStandIn
             {
                 railsGame = this;
                 railsTime = Planetarium.universalTime;
-                Krakensbane.frameVelocity = Vector3d.zero;
                 foreach (Vessel vessel in FlightGlobals.Vessels) if (vessel != null) UpdateVessel(vessel, 0f);
             }
             double then = railsTime, dt = Planetarium.universalTime - then;
