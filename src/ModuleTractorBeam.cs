@@ -553,6 +553,8 @@ namespace KerbalTractorBeam
             restoreTargetSas = false;
             if (!restore)
                 return;
+            if (target != null && target.id == targetId && !target.loaded)
+                return; // kept in sasRestoreVessels: RecoverSavedSas turns it back on once loaded
             if (target == null || target.id != targetId || targetAnchor == null || targetAnchor.vessel != target)
             {
                 ForgetSasRestore(targetId);

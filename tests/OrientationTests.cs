@@ -82,6 +82,20 @@ namespace KerbalTractorBeam.Tests
         }
 
         [Fact]
+        public void RadialOutTurnsTheNoseAwayFromTheBody()
+        {
+            Scene scene = new Scene();
+            Vessel box = Held(scene, Quaternion.identity);
+            Vector3 along = Vector3.Cross((Vector3)scene.Ship.upAxis, Vector3.forward).normalized * 2000f;
+            foreach (Part part in scene.Ship.Parts) part.Rigidbody.velocity += along;
+            box.rootPart.Rigidbody.velocity += along;
+            scene.Game.Run(.2f);
+            scene.Beam.SetHeading(BeamHeading.RadialOut);
+            scene.Game.Run(3f);
+            Assert.InRange(Vector3.Angle(box.vesselTransform.up, (Vector3)box.upAxis), 0f, 3f);
+        }
+
+        [Fact]
         public void FlipTurnsHalfAroundAndSwitchesKeepSteadyOn()
         {
             Scene scene = new Scene();
@@ -176,6 +190,24 @@ namespace KerbalTractorBeam.Tests
             scene.Game.Run(.6f);
             Assert.True(loaded.ActionGroups[KSPActionGroup.SAS]);
             Assert.Equal("", scene.Beam.sasRestoreVessels);
+        }
+
+        [Fact]
+        public void SasReleasedWhileTheObjectIsUnloadedComesBackWhenItLoads()
+        {
+            Scene scene = new Scene();
+            Vessel box = scene.Object("Box", new Vector3(0f, 20f, 0f));
+            box.ActionGroups.SetGroup(KSPActionGroup.SAS, true);
+            scene.Start();
+            scene.Capture(box);
+            Vessel away = scene.Game.Unload(box);
+            scene.Game.Frame();
+            Assert.Equal("Waiting for physics", scene.Beam.beamStatus);
+            scene.Beam.Events["ReleaseTarget"].Invoke();
+            box = scene.Game.LoadVessel(away);
+            Assert.False(box.ActionGroups[KSPActionGroup.SAS]);
+            scene.Game.Run(.6f);
+            Assert.True(box.ActionGroups[KSPActionGroup.SAS]);
         }
     }
 }

@@ -103,6 +103,13 @@ namespace KerbalTractorBeam.Tests
                 Assert.InRange(Mathf.Max(Mathf.Abs(local.x), Mathf.Abs(local.y), Mathf.Abs(local.z)), .98f, 1.1f);
             }
 
+            // Turned half around, the filaments still run from the beam's side to the far side.
+            scene.Beam.ActionFlip(null);
+            scene.Game.Run(3f);
+            Vector3 center = drifter.rootPart.transform.position, toward = (center - scene.Emitter.transform.position).normalized;
+            foreach (LineRenderer filament in Filaments(scene.Game.Camera))
+                Assert.True(Vector3.Dot(filament.transform.TransformPoint(filament.GetPosition(filament.positionCount - 1)) - center, toward) > .5f);
+
             scene.Beam.Fields["filamentCount"].SetValue(0f, scene.Beam);
             scene.Game.Frame();
             Assert.Empty(Filaments(scene.Game.Camera));

@@ -214,7 +214,7 @@ namespace KerbalTractorBeam
             frame=Matrix4x4.TRS(framePart.transform.position,framePart.transform.rotation,Vector3.one);
             inverseFrame=frame.inverse;
             localCenter=inverseFrame.MultiplyPoint3x4(center);
-            if(!patternReady)
+            if(!patternReady||(updateFrame!=Time.frameCount&&Time.unscaledTime>=nextAnchors))
             {
                 patternAxis=inverseFrame.MultiplyVector(toTarget.normalized).normalized;
                 Quaternion basis=Quaternion.LookRotation(patternAxis);

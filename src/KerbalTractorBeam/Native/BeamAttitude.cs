@@ -54,7 +54,7 @@ namespace KerbalTractorBeam
             {
                 Vector3 velocity = target.obt_velocity;
                 Vector3 angular = target.orbit != null ? (Vector3)target.orbit.h.xzy : Vector3.zero;
-                Vector3 radialOut = Vector3.Cross(velocity.normalized, angular.normalized);
+                Vector3 radialOut = Vector3.Cross(angular.normalized, velocity.normalized);
                 Vector3 nose;
                 switch (Heading)
                 {
