@@ -214,7 +214,7 @@ namespace KerbalTractorBeam
             frame=Matrix4x4.TRS(framePart.transform.position,framePart.transform.rotation,Vector3.one);
             inverseFrame=frame.inverse;
             localCenter=inverseFrame.MultiplyPoint3x4(center);
-            if(!patternReady||(updateFrame!=Time.frameCount&&Time.unscaledTime>=nextAnchors))
+            if(!patternReady)
             {
                 patternAxis=inverseFrame.MultiplyVector(toTarget.normalized).normalized;
                 Quaternion basis=Quaternion.LookRotation(patternAxis);
@@ -257,6 +257,7 @@ namespace KerbalTractorBeam
             {
                 SelectAnchors(center,contact,toTarget.normalized);
                 nextAnchors=Time.unscaledTime+0.5f;
+                patternReady=false;
             }
             DrawBranches(emitter,contact,camera,tint,Mathf.Clamp(brightness,0,2)*fade,phase,newFrame);
         }
