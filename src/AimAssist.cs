@@ -258,12 +258,12 @@ namespace KerbalTractorBeam
             int count;
             while (true)
             {
-                count = Physics.RaycastNonAlloc(ray, rayHits, distance, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                count = Physics.RaycastNonAlloc(ray, rayHits, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
                 if (count < rayHits.Length) break;
                 if (rayHits.Length >= 1024)
                 {
                     // Far larger than any plausible part stack. Fall back without busy retries.
-                    RaycastHit[] all = Physics.RaycastAll(ray, distance, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                    RaycastHit[] all = Physics.RaycastAll(ray, distance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
                     count = all.Length;
                     rayHits = new RaycastHit[Mathf.Max(64, count + 64)];
                     Array.Copy(all, rayHits, count);
@@ -297,11 +297,11 @@ namespace KerbalTractorBeam
             int count;
             while (true)
             {
-                count = Physics.SphereCastNonAlloc(center, Mathf.Max(0.05f, radius), sweepHits, reach, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                count = Physics.SphereCastNonAlloc(center, Mathf.Max(0.05f, radius), sweepHits, reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
                 if (count < sweepHits.Length) break;
                 if (sweepHits.Length >= 1024)
                 {
-                    RaycastHit[] all = Physics.SphereCastAll(center, Mathf.Max(0.05f, radius), reach, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                    RaycastHit[] all = Physics.SphereCastAll(center, Mathf.Max(0.05f, radius), reach, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
                     count = all.Length;
                     sweepHits = new RaycastHit[Mathf.Max(96, count + 64)];
                     Array.Copy(all, sweepHits, count);

@@ -1726,7 +1726,7 @@ namespace KerbalTractorBeam
             Vector3 point = centerBeam ? center : targetAnchor.transform.TransformPoint(surfaceLocal);
             Vector3 delta = point - muzzle.position;
             RaycastHit[] hits = Physics.RaycastAll(new Ray(muzzle.position, delta.normalized),
-                delta.magnitude + 2f, ~(1 << 2), QueryTriggerInteraction.Ignore);
+                delta.magnitude + 2f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             float nearest = float.MaxValue;
             for (int i = 0; i < hits.Length; i++)
             {
