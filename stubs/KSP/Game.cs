@@ -181,13 +181,6 @@ public class GameDatabase
 
 public class VesselLabel : MonoBehaviour { }
 
-namespace KSP.Localization
-{
-    public static class Localizer
-    {
-    }
-}
-
 namespace KSP.UI
 {
     public class UIMasterController : MonoBehaviour
