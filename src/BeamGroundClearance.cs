@@ -216,7 +216,7 @@ internal sealed class BeamGroundClearance {
 		if (!BeamTime.Simulating(target) || target.mainBody == null ||
 			!goal.Finite() || !velocity.Finite())
 			return;
-		var reference = Math.Min(target.radarAltitude, (double)target.heightFromTerrain);
+		var reference = Math.Min(target.radarAltitude, target.heightFromTerrain);
 		if (!touchdown.Active && !showHud && !target.LandedOrSplashed && bound == target &&
 			partCount == target.Parts.Count &&
 			reference >
@@ -262,42 +262,42 @@ internal sealed class BeamGroundClearance {
 				Vector3.Dot((Vector3)target.graviticAcceleration, up);
 		}
 		var terrain = target.radarAltitude;
-		var effective = (float)terrain + Vector3.Dot(center - target.vesselTransform.position, up) +
+		var estimatedClearance = (float)terrain + Vector3.Dot(center - target.vesselTransform.position, up) +
 			minimum.y;
 		if (!double.IsNaN(terrain) && !double.IsInfinity(terrain) && terrain >= 0d)
-			Read(target, effective, ground, true);
+			Read(target, estimatedClearance, ground, true);
 		var groundCorrection = ground + velocity - physics.Velocity;
 		var fall = Mathf.Max(0f, -Vector3.Dot(ground, up),
 			-Vector3.Dot(groundCorrection, up));
 		var fallFraction = Mathf.Clamp(.3f + dt * 3f, .35f, .7f);
-		var candidateReference = Mathf.Clamp(40f + fall * fallFraction, showHud ? 300f : 40f, 300f);
+		var probeDepth = Mathf.Clamp(40f + fall * fallFraction, showHud ? 300f : 40f, 300f);
 		var movement = goal - center;
 		var downward = reference + minimum.y;
 		if (!touchdown.Active && !target.LandedOrSplashed &&
-			downward > candidateReference + Margin + Mathf.Max(0f, -Vector3.Dot(movement, up)))
+			downward > probeDepth + Margin + Mathf.Max(0f, -Vector3.Dot(movement, up)))
 			return;
-		var samplesStarted = Floor(target, center, Vector3.zero, right, forward,
-			minimum, maximum, candidateReference, out var floor);
+		var floorFound = Floor(target, center, Vector3.zero, right, forward,
+			minimum, maximum, probeDepth, out var floor);
 		var horizontal = Vector3.ProjectOnPlane(movement, up) +
 			Vector3.ClampMagnitude(Vector3.ProjectOnPlane(groundCorrection, up) *
 				fallFraction, 100f);
 		var changedColumn = false;
-		var orbitalFloor = float.NegativeInfinity;
+		var pathFloor = float.NegativeInfinity;
 		if (horizontal.sqrMagnitude > .25f)
 			changedColumn = Floor(target, center, horizontal, right, forward, minimum,
-				maximum, candidateReference, out orbitalFloor);
+				maximum, probeDepth, out pathFloor);
 		var actualHorizontal = Vector3.ClampMagnitude(
 			Vector3.ProjectOnPlane(ground, up) * fallFraction, 100f);
 		if (actualHorizontal.sqrMagnitude > .25f) {
 			var changed = actualHorizontal - horizontal;
 			if (changed.sqrMagnitude > 4f && Floor(target, center, actualHorizontal, right,
-				forward, minimum, maximum, candidateReference,
+				forward, minimum, maximum, probeDepth,
 				out var actualFloor)) {
-				orbitalFloor = Mathf.Max(orbitalFloor, actualFloor);
+				pathFloor = Mathf.Max(pathFloor, actualFloor);
 				changedColumn = true;
 			}
 		}
-		if (!samplesStarted && !changedColumn) {
+		if (!floorFound && !changedColumn) {
 			if (touchdown.Active) {
 				goal -= up * Mathf.Min(0f, Vector3.Dot(placement, up)) * dt;
 				touchdown.Store(goal);
@@ -307,27 +307,27 @@ internal sealed class BeamGroundClearance {
 			}
 			return;
 		}
-		var protectedFloor = Mathf.Max(floor, orbitalFloor);
-		if (samplesStarted)
+		var protectedFloor = Mathf.Max(floor, pathFloor);
+		if (floorFound)
 			Read(target, minimum.y - floor, ground, false);
-		var stopThreshold = minimum.y - protectedFloor;
+		var floorClearance = minimum.y - protectedFloor;
 		var requiredLift = protectedFloor - minimum.y + Margin;
 		const float contactTolerance = .15f;
 		var surfaceDistance = Vector3.Dot(movement, up);
-		var blockedTarget = samplesStarted && Clearance >= -contactTolerance &&
+		var blockedTarget = floorFound && Clearance >= -contactTolerance &&
 			surfaceDistance + minimum.y <= floor + contactTolerance &&
 			Vector3.ProjectOnPlane(ground, up).sqrMagnitude < 9f &&
 			Vector3.ProjectOnPlane(groundCorrection, up).sqrMagnitude < 9f &&
 			Mathf.Abs(Vector3.Dot(ground, up)) < 4f &&
 			physics.AngularVelocity.magnitude < .25f &&
-			(!changedColumn || orbitalFloor <= floor + .25f);
+			(!changedColumn || pathFloor <= floor + .25f);
 		// Once the bottom is touching the ground, any further placement pressure is
 		// useless.  Hold the whole vessel at its present contact point until the
 		// player chooses another direction.
 		const float geometricTouchTolerance = .015f;
-		const float touchdownStabilizationSpeed = .08f;
-		const float touchdownSupportSpeed = .05f;
-		var groundedDrive = !touchdown.Active && locked && samplesStarted &&
+		const float touchdownStabilizationClearance = .08f;
+		const float touchdownSupportClearance = .05f;
+		var groundedDrive = !touchdown.Active && locked && floorFound &&
 			Clearance < Margin + 2f &&
 			(ManualPlacement || blockedTarget);
 		if (groundedDrive) {
@@ -362,23 +362,23 @@ internal sealed class BeamGroundClearance {
 			}
 			var desiredSurface = Mathf.Clamp(
 				commandSurface + targetSurface * 2f, -allowedSink, 3f);
-			if (Clearance <= touchdownSupportSpeed)
+			if (Clearance <= touchdownSupportClearance)
 				desiredSurface = Mathf.Max(0f, desiredSurface);
 			var touchdownVelocity = Vector3.ProjectOnPlane(placement, up) + up * desiredSurface;
 			velocity = physics.Velocity + touchdownVelocity - ground;
 			landingAcceleration = Mathf.Clamp((desiredSurface - stabilizedSurface) * 6f,
 				-8f, 8f) - Vector3.Dot((Vector3)target.graviticAcceleration, up);
-			if (Clearance <= touchdownStabilizationSpeed &&
+			if (Clearance <= touchdownStabilizationClearance &&
 				commandSurface <= 0f && targetSurface < .05f)
 				landingAcceleration = 0f;
-			if (samplesStarted && touchdown.Finish(Clearance,
+			if (floorFound && touchdown.Finish(Clearance,
 				Clearance + targetSurface, Margin, dt)) {
 				Active = Landing = ManualPlacement = false;
 				rearmTime = 0f;
 			}
 			return;
 		} else if (ManualPlacement) {
-			var elapsed = !manualMoving && samplesStarted &&
+			var elapsed = !manualMoving && floorFound &&
 				Clearance > Margin + .75f && Clearance + surfaceDistance > Margin + .75f
 					? previousRearmTime + dt : 0f;
 			rearmTime = elapsed;
@@ -407,18 +407,18 @@ internal sealed class BeamGroundClearance {
 			return;
 		}
 		var preload = fall * fallFraction + fall * fall / 80f;
-		if (requiredLift <= surfaceDistance && stopThreshold > Margin + preload + .25f)
+		if (requiredLift <= surfaceDistance && floorClearance > Margin + preload + .25f)
 			return;
 		Active = true;
 		var liftDistance = Mathf.Max(0f, requiredLift);
 		var liftSpeed = liftDistance > .05f
 			? Mathf.Clamp(liftDistance * 2f, .3f,
-				fall > 6f || changedColumn && orbitalFloor > floor + .5f ? 25f : 6f)
+				fall > 6f || changedColumn && pathFloor > floor + .5f ? 25f : 6f)
 			: 0f;
 		var radialGap = Mathf.Max(0f, -requiredLift);
 		var desiredRadial = liftDistance > .05f ? liftSpeed :
 			-Mathf.Min(Mathf.Sqrt(radialGap * 40f), radialGap / Mathf.Max(.001f, dt));
-		var cancelHorizontal = changedColumn && orbitalFloor > floor + .5f && liftDistance > .1f;
+		var cancelHorizontal = changedColumn && pathFloor > floor + .5f && liftDistance > .1f;
 		stopHorizontal = cancelHorizontal;
 		var correction = up * Mathf.Max(0f, desiredRadial - Vector3.Dot(ground, up));
 		if (cancelHorizontal)

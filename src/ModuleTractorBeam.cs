@@ -1114,11 +1114,11 @@ namespace KerbalTractorBeam
             Vector3 reference = carrierPhysics.Velocity + Vector3.Cross(carrierPhysics.AngularVelocity,
                 command - carrierPhysics.Center) + referenceVelocity;
 
-            bool rotationInput = moving && dragging && !dragSuspended
+            bool manualMoving = moving && dragging && !dragSuspended
                 && Input.GetMouseButton(0) && !Input.GetMouseButton(1) && !Input.GetMouseButton(2)
                 && !BeamPanel.BlocksPointer() && (requestedMove.sqrMagnitude > .0001f || smoothedMove.sqrMagnitude > .0001f);
             groundClearance.Adjust(target, targetPhysics, ref command, ref reference,
-                referenceVelocity, dt, TowActive, landingHud, rotationInput);
+                referenceVelocity, dt, TowActive, landingHud, manualMoving);
             if (groundClearance.Touchdown || groundClearance.Lifted)
             {
                 Vector3 placementStep = muzzle.TransformDirection(commandLocal - previousReference)
@@ -1179,8 +1179,8 @@ namespace KerbalTractorBeam
                 {
                     Quaternion gradual = Quaternion.RotateTowards(targetAnchor.transform.rotation,
                         desired, Mathf.Clamp(turnSpeed * .15f, 5f, 25f));
-                    Vector3 axis = Vector3.left * this.rotationInput.y + Vector3.back * this.rotationInput.x;
-                    attitude.Nudge(muzzle, gradual, axis.normalized, turnSpeed * this.rotationInput.magnitude * dt);
+                    Vector3 axis = Vector3.left * rotationInput.y + Vector3.back * rotationInput.x;
+                    attitude.Nudge(muzzle, gradual, axis.normalized, turnSpeed * rotationInput.magnitude * dt);
                     desired = attitude.Desired(muzzle, vessel, target, targetAnchor, carrierPhysics.Center, targetPhysics.Center);
                     groundClearance.Turn(desired);
                 }
@@ -1205,8 +1205,8 @@ namespace KerbalTractorBeam
             else orientationController.Reset();
             previousOrientation = controlOrientation;
 
-            float kinematicTorque = 150f * Mathf.Max(.01f, antiRollStrength * .01f);
-            if (groundClearance.Touchdown) kinematicTorque = Mathf.Min(kinematicTorque, 3f);
+            float rotationLimit = 150f * Mathf.Max(.01f, antiRollStrength * .01f);
+            if (groundClearance.Touchdown) rotationLimit = Mathf.Min(rotationLimit, 3f);
             externalTorque *= handoff.Blend;
             if (TowActive && !handoff.Recovering && !groundClearance.Landing)
             {
@@ -1216,7 +1216,7 @@ namespace KerbalTractorBeam
                 target.ChangeWorldVelocity(reference - targetPhysics.Velocity);
                 Vector3 towCorrection = groundClearance.ConstrainAcceleration(
                     Vector3.ClampMagnitude(cancelGravity, 10000f));
-                targetPhysics.Accelerate(towCorrection, externalTorque, angularBrake, kinematicTorque);
+                targetPhysics.Accelerate(towCorrection, externalTorque, angularBrake, rotationLimit);
                 lastLoad = 0f;
             }
             else
@@ -1226,7 +1226,7 @@ namespace KerbalTractorBeam
                     Vector3.ClampMagnitude(shipAcceleration, 800f), moveSpeed, limit) - (Vector3)target.graviticAcceleration;
                 if (handoff.Recovering) correction = Vector3.Lerp(-(Vector3)target.graviticAcceleration, correction, handoff.Blend);
                 correction = groundClearance.ConstrainAcceleration(correction);
-                targetPhysics.Accelerate(correction, externalTorque, angularBrake, kinematicTorque);
+                targetPhysics.Accelerate(correction, externalTorque, angularBrake, rotationLimit);
                 lastLoad = Mathf.Clamp01((correction + (Vector3)target.graviticAcceleration).magnitude
                     / Mathf.Max(.001f, limit));
             }
@@ -1310,13 +1310,13 @@ namespace KerbalTractorBeam
                     : (HasTarget ? new Color(1f, .13f, .28f) : (candidate != null ? new Color(1f, .66f, .12f) : new Color(.12f, .65f, 1f)));
                 float error = holdDistance - actualDistance;
                 int direction = HasTarget && Mathf.Abs(error) > .25f ? (error > 0f ? 1 : -1) : 0;
-                float arrivalSurface;
-                Vector3 beamEnd = beamTravel.Advance(muzzle, visualEnd, HasTarget, out arrivalSurface);
+                float captureWave;
+                Vector3 beamEnd = beamTravel.Advance(muzzle, visualEnd, HasTarget, out captureWave);
                 fadingTint = tint;
                 visuals.Draw(muzzle.position, beamEnd, cam, tint, beamWidth, Mathf.RoundToInt(ringCount),
                     HasTarget, direction,
                     candidate != null && beamTravel.Arrival >= .999f, flowing,
-                    1f, arrivalSurface, beamTravel.Arrival < .999f);
+                    1f, captureWave, beamTravel.Arrival < .999f);
                 if (HasTarget && targetGlowEnabled && beamTravel.Arrival >= .999f)
                 {
                     if (targetGlow == null) targetGlow = new TargetGlow();
