@@ -98,7 +98,7 @@ namespace KerbalTractorBeam
                 nextSearch = Time.unscaledTime + 0.08f;
                 FindSeeds();
                 tried.Clear();
-                for (int stage = 0, i = 0; i < seeds.Count && stage < 24; i++)
+                for (int attempts = 0, i = 0; i < seeds.Count && attempts < 24; i++)
                 {
                     Seed seed = seeds[i];
                     if (seed.Part == null || seed.Part.vessel == null) continue;
@@ -106,7 +106,7 @@ namespace KerbalTractorBeam
                     tried.TryGetValue(seed.Part.vessel.id, out count);
                     if (count >= 3) continue;
                     tried[seed.Part.vessel.id] = count + 1;
-                    stage++;
+                    attempts++;
                     RaycastHit hit;
                     Vector2 pixel;
                     if (!SeedHit(seed.Point, seed.Part.vessel, out pixel, out hit) && !SeedHit(seed.Center, seed.Part.vessel, out pixel, out hit)) continue;
@@ -219,8 +219,8 @@ namespace KerbalTractorBeam
             if (direction.sqrMagnitude < 1e-8f) return check;
             RaycastHit beam;
             if (!Front(new Ray(emitter.position, direction.normalized), direction.magnitude + radius * 2f + 0.1f, out beam)) return check;
-            Part hold = ResolvePart(beam.collider);
-            if (hold == null || hold.vessel != wanted) { check.Reason = "Beam path blocked"; return check; }
+            Part part = ResolvePart(beam.collider);
+            if (part == null || part.vessel != wanted) { check.Reason = "Beam path blocked"; return check; }
             check.Point = beam.point;
             check.Distance = Vector3.Distance(emitter.position, beam.point);
             // Reachability tolerates float collider/endpoint rounding.
@@ -315,12 +315,12 @@ namespace KerbalTractorBeam
                 if (hit.collider == null) continue;
                 Part part = ResolvePart(hit.collider);
                 if (part == null || part.vessel == null || part.vessel == carrier || !part.vessel.loaded || part.vessel.packed || !available(part.vessel)) continue;
-                Vector3 bounds = hit.collider.bounds.center;
-                Vector3 world = hit.distance > 0f ? hit.point : bounds;
+                Vector3 boundsCenter = hit.collider.bounds.center;
+                Vector3 world = hit.distance > 0f ? hit.point : boundsCenter;
                 if (camera.WorldToScreenPoint(world).z <= 0f) continue;
                 float pixels = PixelDistance(world);
                 if (pixels > AcquirePixels * 4f) continue;
-                seeds.Add(new Seed { Part = part, Point = world, Center = bounds, Score = pixels });
+                seeds.Add(new Seed { Part = part, Point = world, Center = boundsCenter, Score = pixels });
             }
             seeds.Sort(delegate(Seed a, Seed b) { return a.Score.CompareTo(b.Score); });
         }

@@ -84,11 +84,11 @@ namespace KerbalTractorBeam
             // Only solid colliders whose nearest part is one of the vessel's own parts;
             // triggers and colliders belonging to nested parts are skipped.
             result.Clear();
-            foreach (Part declaredPart in vessel.Parts)
+            foreach (Part part in vessel.Parts)
             {
-                if (declaredPart == null || declaredPart.vessel != vessel) continue;
-                foreach (Collider collider in declaredPart.GetComponentsInChildren<Collider>(true))
-                    if (collider != null && !collider.isTrigger && collider.GetComponentInParent<Part>() == declaredPart) result.Add(collider);
+                if (part == null || part.vessel != vessel) continue;
+                foreach (Collider collider in part.GetComponentsInChildren<Collider>(true))
+                    if (collider != null && !collider.isTrigger && collider.GetComponentInParent<Part>() == part) result.Add(collider);
             }
         }
 

@@ -74,10 +74,10 @@ namespace KerbalTractorBeam {
 			// A damaged save cannot manufacture a rotation or a reversed voluntary limit.
 			if (angleLength < 0.5f || angleLength > 1.5f || frameLength < 0.5f || frameLength > 1.5f ||
 				mn[0] < 0 || mx[0] < mn[0] || mx[0] > 100000) return null;
-			Vector3 actualCommand = new Vector3(v[0],v[1],v[2]);
-			if (actualCommand.magnitude > mx[0] + 1) return null;
+			Vector3 command = new Vector3(v[0],v[1],v[2]);
+			if (command.magnitude > mx[0] + 1) return null;
 
-			BeamHoldState result = new BeamHoldState{Carrier=carrier,Target=target,Anchor=anchor,Name=node.GetValue("name"),Command=actualCommand,Surface=new Vector3(s[0],s[1],s[2]),Angle=angle.normalized,Frame=frame.normalized,Heading=(BeamHeading)heading,Minimum=mn[0],Maximum=mx[0],Tow=tow,RestoreSas=sas};
+			BeamHoldState result = new BeamHoldState{Carrier=carrier,Target=target,Anchor=anchor,Name=node.GetValue("name"),Command=command,Surface=new Vector3(s[0],s[1],s[2]),Angle=angle.normalized,Frame=frame.normalized,Heading=(BeamHeading)heading,Minimum=mn[0],Maximum=mx[0],Tow=tow,RestoreSas=sas};
 			bool.TryParse(node.GetValue("manualPlacement"), out result.ManualPlacement);
 			bool rails;
 			if (bool.TryParse(node.GetValue("rails"), out rails) && rails) {

@@ -14,12 +14,12 @@ namespace KerbalTractorBeam {
 			Camera camera=FlightCamera.fetch.mainCamera; if (camera==null || (CameraManager.Instance!=null && (CameraManager.Instance.currentCameraMode==CameraManager.CameraMode.IVA || CameraManager.Instance.currentCameraMode==CameraManager.CameraMode.Internal))) return;
 			if (number==null) { number=new GUIStyle(skin.Label){fontSize=18,fontStyle=FontStyle.Bold}; small=new GUIStyle(skin.Label){fontSize=10}; }
 			placed.Clear();
-			foreach (ModuleTractorBeam hud in ModuleTractorBeam.Instances) {
-				if (hud==null || !hud.landingHud || !hud.HasTarget || hud.HeldVessel==null) continue;
-				Vessel target=hud.HeldVessel, active=FlightGlobals.ActiveVessel; if (hud.vessel!=active && target!=active) continue; // only beams involving the active vessel
+			foreach (ModuleTractorBeam beam in ModuleTractorBeam.Instances) {
+				if (beam==null || !beam.landingHud || !beam.HasTarget || beam.HeldVessel==null) continue;
+				Vessel target=beam.HeldVessel, active=FlightGlobals.ActiveVessel; if (beam.vessel!=active && target!=active) continue; // only beams involving the active vessel
 				if (!target.loaded || target.vesselTransform==null) continue;
-				BeamGroundClearance reading=hud.GroundReading;
-				if (!reading.HasReading || hud.IsSuspended || hud.RailsLocked) continue;
+				BeamGroundClearance reading=beam.GroundReading;
+				if (!reading.HasReading || beam.IsSuspended || beam.RailsLocked) continue;
 				Vector3 bottom=reading.Bottom(target);
 				Vector2 pin; if (!Project(camera, bottom,out pin) || !OnScreen(pin)) continue;
 				bool warning=!reading.Estimated && !reading.ManualPlacement && !reading.Landing && (reading.Active || (reading.VerticalSpeed < -1 && reading.Clearance < -reading.VerticalSpeed * 2));
@@ -35,8 +35,8 @@ namespace KerbalTractorBeam {
 						Line(ground+new Vector2(-9,0),ground+new Vector2(9,0),1.5f); Line(ground+new Vector2(-4,3),ground+new Vector2(4,3),1); label=ground;
 					}
 				}
-				Rect envelope=Envelope(camera,target,reading), areaTarget=CarrierArea(camera,hud.vessel), rect;
-				if (Place(label,envelope,areaTarget,occupied,panelVisible,out rect)) {
+				Rect envelope=Envelope(camera,target,reading), shipArea=CarrierArea(camera,beam.vessel), rect;
+				if (Place(label,envelope,shipArea,occupied,panelVisible,out rect)) {
 					placed.Add(rect);
 					GUI.color=new Color(.025f,.045f,.075f,.32f); GUI.DrawTexture(rect,Texture2D.whiteTexture); GUI.color=color; Line(new Vector2(rect.x,rect.y+5),new Vector2(rect.x,rect.y+19),1.5f);
 					string text=(reading.Estimated?"~ ":"")+Distance(reading.Clearance); ShadowLabel(new Rect(rect.x+7,rect.y,Width-10,24),text,number,Color.white);

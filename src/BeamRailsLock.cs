@@ -191,8 +191,8 @@ namespace KerbalTractorBeam
                 carrier.orbitDriver.updateFromParameters();
             sharedOrbit = true;
             // Place the packed vessel at its propagated orbit position this frame.
-            Vector3d returnOffset = target.vesselTransform.rotation * target.localCoM;
-            target.SetPosition(body.position + target.orbitDriver.pos - returnOffset, true);
+            Vector3d centerOfMassOffset = target.vesselTransform.rotation * target.localCoM;
+            target.SetPosition(body.position + target.orbitDriver.pos - centerOfMassOffset, true);
             return true;
         }
 
@@ -251,8 +251,8 @@ namespace KerbalTractorBeam
             target.ChangeWorldVelocity(velocity - heldPhysics.Velocity);
             if (!heldPhysics.Sample(target))
                 return false;
-            foreach (Rigidbody body in heldPhysics.Bodies)
-                body.WakeUp();
+            foreach (Rigidbody rb in heldPhysics.Bodies)
+                rb.WakeUp();
             Active = prepared = sharedOrbit = false;
             Failure = null;
             bodyMismatchSince = loadingSince = -1f;

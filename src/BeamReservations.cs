@@ -48,10 +48,10 @@ namespace KerbalTractorBeam {
 						BeamHoldState hold = BeamHoldState.Read(module.moduleValues); Vessel target = FlightGlobals.FindVessel(holdTarget);
 						if (hold==null || target==null || target==carrier || target.mainBody!=carrier.mainBody) continue;
 						// Reclaim the target only while its recorded anchor part still exists.
-						bool leafPresent=false;
-						if (target.loaded) { foreach (Part p in target.Parts) if (p != null && p.flightID == hold.Anchor) { leafPresent=true; break; } }
-						else if (target.protoVessel != null) { foreach (ProtoPartSnapshot p in target.protoVessel.protoPartSnapshots) if (p.flightID == hold.Anchor) { leafPresent=true; break; } }
-						if (!leafPresent) continue;
+						bool anchorPresent=false;
+						if (target.loaded) { foreach (Part p in target.Parts) if (p != null && p.flightID == hold.Anchor) { anchorPresent=true; break; } }
+						else if (target.protoVessel != null) { foreach (ProtoPartSnapshot p in target.protoVessel.protoPartSnapshots) if (p.flightID == hold.Anchor) { anchorPresent=true; break; } }
+						if (!anchorPresent) continue;
 						claims[holdTarget] = new Claim { Carrier = holdCarrier, Emitter = part.flightID };
 					}
 				}

@@ -60,9 +60,9 @@ namespace KerbalTractorBeam
             float desiredSpeed = Mathf.Min(degreesPerSecond * Mathf.Deg2Rad,
                                            Mathf.Min(error.magnitude * angularJerkScale,
                                                      Mathf.Sqrt(2f * angularJerk * error.magnitude)));
-            Vector3 wantedTorque = error.normalized * desiredSpeed - relativeSpin;
+            Vector3 spinError = error.normalized * desiredSpeed - relativeSpin;
             float inverseRate = dt > 0.0201f ? (1f - Mathf.Exp(-8f * dt)) / dt : 8f;
-            Vector3 wanted = wantedTorque * inverseRate;
+            Vector3 wanted = spinError * inverseRate;
             // A blended turn has no fixed attitude for an old disturbance
             // to settle around, so never carry opposite steady trim into it.
             integral = Vector3.zero;

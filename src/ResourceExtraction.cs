@@ -71,15 +71,15 @@ namespace KerbalTractorBeam
             nextScan = UnityEngine.Time.unscaledTime + 0.5f;
             Choices.Clear(); lookup.Clear();
             bool hasSpaceObject = false, hasResource = false;
-            foreach (Part displayPart in source.Parts)
+            foreach (Part part in source.Parts)
             {
-                if (displayPart == null) continue;
-                foreach (PartResource resource in displayPart.Resources)
+                if (part == null) continue;
+                foreach (PartResource resource in part.Resources)
                     if (Transferable(resource)) GetChoice(resource.info).Sources.Add(resource);
-                ModuleSpaceObjectInfo info = displayPart.FindModuleImplementing<ModuleSpaceObjectInfo>();
+                ModuleSpaceObjectInfo info = part.FindModuleImplementing<ModuleSpaceObjectInfo>();
                 if (info == null) continue;
                 hasSpaceObject = true;
-                foreach (PartModule module in displayPart.Modules)
+                foreach (PartModule module in part.Modules)
                 {
                     ModuleSpaceObjectResource deposit = module as ModuleSpaceObjectResource;
                     if (deposit != null) hasResource = true;
@@ -92,10 +92,10 @@ namespace KerbalTractorBeam
                     { Info = info, Resource = deposit });
                 }
             }
-            foreach (Part displayPart in destination.Parts)
+            foreach (Part part in destination.Parts)
             {
-                if (displayPart == null) continue;
-                foreach (PartResource tank in displayPart.Resources)
+                if (part == null) continue;
+                foreach (PartResource tank in part.Resources)
                 {
                     Choice choice;
                     if (Transferable(tank) && lookup.TryGetValue(tank.info.name, out choice))
@@ -200,18 +200,18 @@ namespace KerbalTractorBeam
             if (!TractorMath.Finite(dt) || dt <= 0f || dt > 0.25f) return;
             elapsed += dt;
             if (elapsed < 0.1f) return;
-            double steps = elapsed;
+            double seconds = elapsed;
             elapsed = 0f;
             string reason = Readiness();
             if (reason != "Ready") { Stop(reason); return; }
             // Charge for the actual step before moving material. A transfer
             // cap cannot starve the emitter, and a shortfall cannot move a
             // final unpaid unit.
-            double powerRequested = ExtraPower * steps;
+            double powerRequested = ExtraPower * seconds;
             if (emitter.RequestResource("ElectricCharge", powerRequested) < powerRequested * 0.98)
             { Stop("Extraction stopped: low power"); return; }
             Choice choice = Selected;
-            double remaining = Math.Min(UnityEngine.Mathf.Clamp(requestedRate, 1f, 500f) * steps,
+            double remaining = Math.Min(UnityEngine.Mathf.Clamp(requestedRate, 1f, 500f) * seconds,
                                         FreeSpace(choice));
             double moved = 0.0;
             foreach (PartResource source in choice.Sources)
@@ -234,7 +234,7 @@ namespace KerbalTractorBeam
             {
                 if (remaining <= Epsilon) break;
                 if (!Usable(deposit)) continue;
-                double massRate = requestedRate * steps * UnityEngine.Mathf.Clamp01(deposit.Resource.abundance);
+                double massRate = requestedRate * seconds * UnityEngine.Mathf.Clamp01(deposit.Resource.abundance);
                 double massAvailable = Math.Min(remaining, massRate);
                 foreach (PartResource tank in choice.Tanks)
                 {
@@ -249,7 +249,7 @@ namespace KerbalTractorBeam
                     moved += done; remaining -= done; massAvailable -= done;
                 }
             }
-            Moved += moved; Rate = moved / steps;
+            Moved += moved; Rate = moved / seconds;
             if (moved > Epsilon) { lastFlow = UnityEngine.Time.unscaledTime; Status = "Extracting " + choice.Label; }
             else Stop(Readiness() == "Ready" ? "Transfer blocked" : Readiness());
         }

@@ -27,11 +27,11 @@ namespace KerbalTractorBeam {
                     continue;
                 }
                 Matrix4x4 matrix=collider.transform.localToWorldMatrix;
-                Vector3 localCenterTransform=matrix.MultiplyPoint3x4(bounds.center);
-                float localExtent=matrix.MultiplyVector(Vector3.right*bounds.extents.x).magnitude
+                Vector3 worldCenter=matrix.MultiplyPoint3x4(bounds.center);
+                float worldExtent=matrix.MultiplyVector(Vector3.right*bounds.extents.x).magnitude
                                   +matrix.MultiplyVector(Vector3.up*bounds.extents.y).magnitude
                                   +matrix.MultiplyVector(Vector3.forward*bounds.extents.z).magnitude;
-                float candidate=Vector3.Distance(localCenterTransform,part.transform.position)+localExtent;
+                float candidate=Vector3.Distance(worldCenter,part.transform.position)+worldExtent;
                 if(TractorMath.Finite(candidate)) radius=Mathf.Max(radius,candidate);
             }
             return Mathf.Clamp(radius,.5f,1000f);
@@ -42,13 +42,13 @@ namespace KerbalTractorBeam {
             if(requireVisible&&(!renderer.enabled||!renderer.gameObject.activeInHierarchy)) return false;
             Matrix4x4 matrix=renderer.transform.localToWorldMatrix;
             Bounds bounds=mesh.bounds;
-            Vector3 transformCenter=matrix.MultiplyPoint3x4(bounds.center)-owner.transform.position;
+            Vector3 ownerOffset=matrix.MultiplyPoint3x4(bounds.center)-owner.transform.position;
             Vector3 x=matrix.MultiplyVector(Vector3.right*bounds.extents.x);
             Vector3 y=matrix.MultiplyVector(Vector3.up*bounds.extents.y);
             Vector3 z=matrix.MultiplyVector(Vector3.forward*bounds.extents.z);
             float radius=x.magnitude+y.magnitude+z.magnitude;
-            return TractorMath.Finite(transformCenter)&&TractorMath.Finite(radius)
-                   &&transformCenter.magnitude+radius<=limit
+            return TractorMath.Finite(ownerOffset)&&TractorMath.Finite(radius)
+                   &&ownerOffset.magnitude+radius<=limit
                    &&Mathf.Abs(matrix.determinant)>1e-12f;
         }
 
@@ -56,9 +56,9 @@ namespace KerbalTractorBeam {
             float result=0f;
             foreach(Part part in vessel.Parts) {
                 if(part==null) continue;
-                foreach(Collider mesh in part.GetComponentsInChildren<Collider>()) {
-                    if(!mesh.enabled||mesh.isTrigger||mesh.GetComponentInParent<Part>()!=part) continue;
-                    Bounds bounds=mesh.bounds;
+                foreach(Collider collider in part.GetComponentsInChildren<Collider>()) {
+                    if(!collider.enabled||collider.isTrigger||collider.GetComponentInParent<Part>()!=part) continue;
+                    Bounds bounds=collider.bounds;
                     Vector3 absolute=new Vector3(Mathf.Abs(direction.x),Mathf.Abs(direction.y),Mathf.Abs(direction.z));
                     result=Mathf.Max(result,Vector3.Dot(bounds.center-center,direction)+Vector3.Dot(bounds.extents,absolute));
                 }
