@@ -36,7 +36,6 @@ namespace KerbalTractorBeam
                 updateFrame = -1;
                 duration = Mathf.Clamp(distance / 2400f, .12f, .45f);
             }
-            Vector3 visible;
             if (updateFrame != Time.frameCount)
             {
                 updateFrame = Time.frameCount;
@@ -44,7 +43,7 @@ namespace KerbalTractorBeam
                 extension = Mathf.MoveTowards(extension, 1f, step);
                 wave = Mathf.MoveTowards(wave, 1f, step);
             }
-            visible = Vector3.Lerp(source.position, end, extension);
+            Vector3 visible = Vector3.Lerp(source.position, end, extension);
             lastLocalEnd = source.InverseTransformPoint(visible);
             front = wave;
             return visible;

@@ -130,7 +130,7 @@ namespace KerbalTractorBeam {
                     float radius = Radius(t, lineScale, envelopeScale) * .88f; Vector2 scale = Vector2.Lerp(Vector2.one, endRatio, Mathf.SmoothStep(0, 1, t));
                     strandVertices[s][p] = new Vector3(Mathf.Cos(theta) * radius * scale.x, Mathf.Sin(theta) * radius * scale.y, t * length);
                 }
-                strands[s].SetPositions(strandVertices[s]); strands[s].startWidth = .045f * width; strands[s].endWidth = .075f * width*1f;
+                strands[s].SetPositions(strandVertices[s]); strands[s].startWidth = .045f * width; strands[s].endWidth = .075f * width;
                 strands[s].startColor = strands[s].endColor = Alpha(Color.Lerp(tint, hot, .25f), visible * .6f);
             }
             for (int i = 0; i < RingCount; i++) {
@@ -140,7 +140,7 @@ namespace KerbalTractorBeam {
                 float radius = Radius(t, lineScale, envelopeScale)*(extracting ? 1.15f + .3f*t : 1.45f) + .08f * width;
                 Vector2 scale = Vector2.Lerp(Vector2.one, endRatio, Mathf.SmoothStep(0, 1, t));
                 for (int p = 0; p < RingPoints; p++) {
-                    float angle = p / 48f * Mathf.PI * 2f; ringVertices[i][p] = new Vector3(Mathf.Cos(angle) * radius * scale.x, Mathf.Sin(angle) * radius * scale.y, t * length);
+                    float angle = p / (float)(RingPoints - 1) * Mathf.PI * 2f; ringVertices[i][p] = new Vector3(Mathf.Cos(angle) * radius * scale.x, Mathf.Sin(angle) * radius * scale.y, t * length);
                 }
                 rings[i].SetPositions(ringVertices[i]); rings[i].startWidth = rings[i].endWidth = (.085f + .05f * t) * width*(extracting ? 1.2f : 1);
                 rings[i].startColor = rings[i].endColor = Alpha(extracting && i % 2 == 0 ? new Color(.8f, 1f, .5f) : hot, Mathf.Sin(t * Mathf.PI) * visible * .9f);

@@ -277,7 +277,7 @@ namespace KerbalTractorBeam
             {
                 if(part==null) continue;
                 float partRadius=VisualGeometry.PartRadius(part);
-                radius=Mathf.Max(radius,(Vector3.Distance(center,part.transform.position)+partRadius));
+                radius=Mathf.Max(radius,Vector3.Distance(center,part.transform.position)+partRadius);
                 foreach(Renderer renderer in part.FindModelComponents<Renderer>())
                 {
                     if(surfaces.Count>=SurfaceBudget) break;
