@@ -166,8 +166,8 @@ namespace KerbalTractorBeam
         private bool PointerInsideWindow()
         {
             Vector3 p = Input.mousePosition;
-            Vector2 g = new Vector2(p.x, Screen.height - p.y);
-            return !settings && toolPage == 0 ? window.Contains(g) : settingsWindow.Contains(g);
+            Vector2 guiPoint = new Vector2(p.x, Screen.height - p.y);
+            return !settings && toolPage == 0 ? window.Contains(guiPoint) : settingsWindow.Contains(guiPoint);
         }
         private void ClampWindow()
         {
@@ -280,8 +280,8 @@ namespace KerbalTractorBeam
             bool targeted = selected != null && selected.HasTarget;
             if (targeted)
             {
-                Color line = GUI.color; GUI.color = new Color(.26f, .34f, .44f, .65f);
-                GUI.DrawTexture(new Rect(14, 97, 441, 1), Texture2D.whiteTexture); GUI.color = line;
+                Color oldLineColor = GUI.color; GUI.color = new Color(.26f, .34f, .44f, .65f);
+                GUI.DrawTexture(new Rect(14, 97, 441, 1), Texture2D.whiteTexture); GUI.color = oldLineColor;
                 GUI.enabled = oldEnabled && usable; DrawRotation(); GUI.enabled = oldEnabled;
             }
 
@@ -292,11 +292,10 @@ namespace KerbalTractorBeam
             float toolY = targeted ? 229 : 91;
             GUI.enabled = oldEnabled && usable && selected.HasTarget;
             if (GUI.Button(new Rect(13, toolY, 102, 27), new GUIContent("Front", "Move the held object ahead of the ship"), skin.Button)) selected.MoveInFront();
-            Color extractLabel = GUI.color;
+            Color oldExtractColor = GUI.color;
             if (selected != null && selected.Extraction.Active) GUI.color = new Color(.35f, 1f, .75f);
             if (GUI.Button(new Rect(121, toolY, 153, 27), selected != null && selected.Extraction.Active ? "Extracting..." : "Extract", skin.Button)) OpenTool(selected, 2);
-            GUI.color = extractLabel;
-            GUI.enabled = oldEnabled;
+            GUI.color = oldExtractColor;
             GUI.enabled = oldEnabled && selected != null;
             if (GUI.Button(new Rect(280, toolY, 175, 27), new GUIContent("Landing HUD: " + (selected != null && selected.landingHud ? "On" : "Off"), "Show a small ground-clearance marker for the held object"), selected != null && selected.landingHud ? skin.Active : skin.Button)) selected.landingHud = !selected.landingHud;
             GUI.enabled = oldEnabled;
@@ -304,12 +303,12 @@ namespace KerbalTractorBeam
             if (selected != null && selected.HasTarget) GUI.Label(new Rect(346, toolY + 32, 112, 18), "Actual " + selected.ActualDistance.ToString("0.0") + " m", skin.Muted);
             if (skin.Wave != null && selected != null && (selected.HasTarget || selected.IsAiming))
             {
-                Color wave = GUI.color;
+                Color oldWaveColor = GUI.color;
                 Color waveColor = selected.Extraction.Flowing ? new Color(.16f, 1f, .68f) : selected.IsAiming ? OrbitalSkin.Blue : OrbitalSkin.Pink;
                 waveColor.a = selected.TowActive ? .65f : .4f;
                 GUI.color = waveColor;
                 GUI.DrawTextureWithTexCoords(new Rect(16, 138, 439, 2), skin.Wave, new Rect(Time.unscaledTime * (selected.Extraction.Flowing ? -.4f : .16f), 0, 2, 1), true);
-                GUI.color = wave;
+                GUI.color = oldWaveColor;
             }
             GUI.DragWindow(new Rect(0, 0, 145, 28));
         }
@@ -411,8 +410,8 @@ namespace KerbalTractorBeam
                 if (Event.current.type != EventType.Repaint) continue;
                 Vector2 direction = new Vector2(ArrowDirections[i].x, -ArrowDirections[i].y).normalized;
                 Vector2 tip = rect.center + direction * 10, side = new Vector2(-direction.y, direction.x);
-                Color line = GUI.color; GUI.color = GUI.enabled ? heldArrow == i ? OrbitalSkin.Pink : new Color(.85f, .91f, 1f) : new Color(.4f, .45f, .5f);
-                ArrowLine(rect.center - direction * 10, tip); ArrowLine(tip, tip - direction * 7 + side * 7); ArrowLine(tip, tip - direction * 7 - side * 7); GUI.color = line;
+                Color oldColor = GUI.color; GUI.color = GUI.enabled ? heldArrow == i ? OrbitalSkin.Pink : new Color(.85f, .91f, 1f) : new Color(.4f, .45f, .5f);
+                ArrowLine(rect.center - direction * 10, tip); ArrowLine(tip, tip - direction * 7 + side * 7); ArrowLine(tip, tip - direction * 7 - side * 7); GUI.color = oldColor;
             }
             HeadingButton(151, 106, 149, BeamHeading.MatchShip); HeadingButton(306, 106, 149, BeamHeading.FaceShip);
             HeadingButton(151, 143, 149, BeamHeading.FaceAway); HeadingButton(306, 143, 149, BeamHeading.Hold);
@@ -431,11 +430,11 @@ namespace KerbalTractorBeam
             GUI.Label(new Rect(14, 139, 438, 22), "Available  " + extraction.Available(choice).ToString("N1") + " u", skin.Label);
             GUI.Label(new Rect(14, 165, 438, 22), "Room on ship  " + extraction.FreeSpace(choice).ToString("N1") + " u", skin.Label);
             selected.extractionRate = SettingSlider("Transfer rate", " u/s", selected.extractionRate, 1, 500, 1, 192);
-            Color start = GUI.color;
+            Color oldColor = GUI.color;
             if (extraction.Active) GUI.color = new Color(.35f, 1f, .75f);
             GUI.enabled = oldEnabled && (extraction.Active || extraction.Readiness() == "Ready");
             if (GUI.Button(new Rect(13, 226, 214, 29), extraction.Active ? "Stop extraction" : "Start extraction", skin.Button)) selected.ToggleExtraction();
-            GUI.enabled = oldEnabled; GUI.color = start;
+            GUI.enabled = oldEnabled; GUI.color = oldColor;
             GUI.Label(new Rect(236, 226, 218, 29), extraction.Rate.ToString("0.0") + " u/s  |  " + extraction.Moved.ToString("0.0") + " u", skin.Muted);
             string status = extraction.Active || extraction.Status != "Ready" ? extraction.Status : extraction.Readiness();
             GUI.Label(new Rect(14, 261, 438, 22), new GUIContent(status, status), skin.Muted);
@@ -448,13 +447,13 @@ namespace KerbalTractorBeam
             if (selected == null || !selected.HasReticle || skin.Reticle == null) return;
             Camera camera = ModuleTractorBeam.FlightViewCamera(); if (camera == null) return;
             Vector3 point = camera.WorldToScreenPoint(selected.ReticlePosition); if (point.z <= 0 || point.x < 0 || point.x > Screen.width || point.y < 0 || point.y > Screen.height) return;
-            Vector2 g = new Vector2(point.x, Screen.height - point.y); Rect panel = settings || toolPage != 0 ? settingsWindow : window; if (panel.Contains(g)) return;
+            Vector2 guiPoint = new Vector2(point.x, Screen.height - point.y); Rect panel = settings || toolPage != 0 ? settingsWindow : window; if (panel.Contains(guiPoint)) return;
             Color oldColor = GUI.color; GUI.color = selected.AtLimit || selected.HasCandidate ? new Color(1, .67f, .23f) : selected.HasTarget ? OrbitalSkin.Pink : OrbitalSkin.Blue;
-            GUI.DrawTexture(new Rect(g.x - 12, g.y - 12, 24, 24), skin.Reticle);
+            GUI.DrawTexture(new Rect(guiPoint.x - 12, guiPoint.y - 12, 24, 24), skin.Reticle);
             GUI.color = oldColor;
             if ((selected.IsAiming && !selected.HasCandidate) || selected.AtLimit)
             {
-                Rect label = new Rect(Mathf.Clamp(g.x + 18, 0, Mathf.Max(0, Screen.width - 272)), Mathf.Clamp(g.y + 14, 0, Mathf.Max(0, Screen.height - 22)), 268, 22);
+                Rect label = new Rect(Mathf.Clamp(guiPoint.x + 18, 0, Mathf.Max(0, Screen.width - 272)), Mathf.Clamp(guiPoint.y + 14, 0, Mathf.Max(0, Screen.height - 22)), 268, 22);
                 if (!panel.Overlaps(label))
                 {
                     GUI.color = new Color(.03f, .04f, .06f, .82f); GUI.DrawTexture(label, Texture2D.whiteTexture); GUI.color = oldColor;
